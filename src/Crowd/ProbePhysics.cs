@@ -1,4 +1,3 @@
-using ForgePerformance.Patches;
 using Il2CppInterop.Runtime;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using System.Globalization;
