@@ -38,10 +38,14 @@ internal sealed class ClosedDoorDepth
 
     internal ClosedDoorDepth(int depth) { _depth = depth; }
 
-    internal (long Doors, long NoSync, long Shared, long Released, long Nodes, long Edges,
-              long Recomputes, long Limited, long Closes, long Maximum, long Failures) Counts =>
-        (_doors.Count, _noSync, _shared, _released, _nodePointers.Length, _edgePointers.Length,
-         _recomputes, _framesLimited, _closesTotal, _maximumClosed, _failures);
+    /// <summary>
+    /// Doors tracked, passes limited, doors without sync, conflicting exits, released doors, graph
+    /// nodes and portals, recomputes, portals closed in all, most closed in one pass, failures.
+    /// </summary>
+    internal (long Summoned, long Current, long Unsynced, long Portals, long Broken, long Nodes, long NodePortals,
+              long Recomputes, long PortalChanges, long Maximum, long Failures) Counts =>
+        (_doors.Count, _framesLimited, _noSync, _shared, _released, _nodePointers.Length, _edgePointers.Length,
+         _recomputes, _closesTotal, _maximumClosed, _failures);
 
     /// <summary>
     /// EndLevel first drops subscriptions from the previous level; if it throws, nothing is built.
@@ -218,6 +222,44 @@ internal sealed class ClosedDoorDepth
         // Reset so the cached node and version match no earlier computation.
         _lastNode = nint.Zero;
         _lastVersion = -1;
+    }
+
+    /// <summary>
+    /// Closes, for one visibility pass, the open portals the graph puts beyond the depth limit from
+    /// the camera's node; a failure reopens what this pass closed and stops the limit for the level.
+    /// </summary>
+    internal unsafe void BeforeVisibility()
+    {
+        if(_graph is null || _failed) return;
+        try
+        {
+            nint camera = 0;
+            IL2CPP.il2cpp_field_static_get_value(_cameraField, &camera);
+            var agent = camera == 0 ? 0 : Marshal.ReadIntPtr(camera, CameraCullAgent);
+            if(agent == 0) return;
+            var node = Marshal.ReadIntPtr(agent, CullerCurrentNode);
+            if(node != _lastNode || _version != _lastVersion) Recompute(node);
+            var before = _flippedCount;
+            for(int i = 0; i < _graph.CloseCount; i++)
+            {
+                var portal = _edgePointers[_graph.Closed(i)];
+                // Only a portal reading exactly 1 is closed, so AfterVisibility reopens no portal
+                // the game closed itself.
+                if(Marshal.ReadByte(portal, PortalIsOpen) != 1) continue;
+                Marshal.WriteByte(portal, PortalIsOpen, 0);
+                _flipped[_flippedCount++] = portal;
+            }
+            var closed = _flippedCount - before;
+            if(closed == 0) return;
+            _framesLimited++;
+            _closesTotal += closed;
+            _maximumClosed = Math.Max(_maximumClosed, closed);
+        }
+        catch(Exception error)
+        {
+            AfterVisibility();
+            Fail(error);
+        }
     }
 
     /// <summary>

@@ -211,6 +211,58 @@ internal sealed class WindCapacityGuard
     }
 
     /// <summary>
+    /// Returns whether the game's update may run. Past the limit, the camera's nearest affectors
+    /// stand in for the game's set until Finalizer puts it back; a selection that cannot be made
+    /// refuses the update, so the game never copies more than its slots hold.
+    /// </summary>
+    internal bool Prefix(WindVolumeCamera camera, out Scope? state)
+    {
+        state = null;
+        ++Calls;
+        try
+        {
+            var pointer = WindNativePointers.Registry();
+            if (pointer == nint.Zero) return true;
+            if (_currentRegistry?.Pointer != pointer) _currentRegistry = WindNativePointers.WrapRegistry(pointer);
+            var instances = _currentRegistry;
+            var count = instances.Count;
+            Peak = Math.Max(Peak, count);
+            if (count <= _limit) return true;
+            // Each scope holds one unfinished update's set; a nested update past four is refused.
+            var scope = Array.Find(_scopes, free => free.Instances is null);
+            var cameraPointer = WindNativePointers.Camera(camera);
+            if (scope is null || cameraPointer == nint.Zero) { ++Refused; return false; }
+            _cameras.TryGetValue(camera.Pointer, out var view);
+            var native = view?.NativeCamera.Pointer == cameraPointer ? view.NativeCamera : WindNativePointers.WrapCamera(camera, cameraPointer);
+            var transformPointer = WindNativePointers.Transform(native);
+            if (transformPointer == nint.Zero) { ++Refused; return false; }
+            var transform = view?.Transform.Pointer == transformPointer ? view.Transform : WindNativePointers.WrapTransform(native, transformPointer);
+            if (view is null || !view.Matches(camera, native, transform)) _cameras[camera.Pointer] = view = new(camera, native, transform);
+            RefreshSnapshot(instances, count);
+            view.Position = view.Transform.position;
+            // A changed population, or removals that left the cursor past the end, start a full
+            // pass at once; otherwise a few candidates are measured per update.
+            if (view.Version != _snapshotVersion || view.Cursor > _count)
+            {
+                view.Version = _snapshotVersion;
+                view.Cursor = view.Length = 0;
+                Scan(view, _count);
+            }
+            else Scan(view, Math.Min(RefreshBudget, _count - view.Cursor));
+            scope.Select(view.Selected, view.SelectedCount, this);
+            WindVolumeAffector.instances = scope.Selection;
+            scope.Instances = instances;
+            state = scope;
+            return true;
+        }
+        catch (Exception)
+        {
+            ++Refused;
+            return false;
+        }
+    }
+
+    /// <summary>
     /// The saved set goes back only if the selection is still installed. Instances is cleared
     /// either way. A failure is combined with the incoming exception rather than replacing it.
     /// </summary>
