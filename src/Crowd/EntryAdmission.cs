@@ -10,6 +10,7 @@ using System.IO;
 using System.Text.Json;
 using ForgePerformance.LoadShedding;
 using Il2CppInterop.Common;
+using Code = Iced.Intel.Code;
 using Mnemonic = Iced.Intel.Mnemonic;
 
 namespace ForgePerformance.Crowd;
@@ -120,7 +121,7 @@ internal static partial class EntryAdmission
         // When the body has an entry in the map, the hook proceeds only if the registry lists this
         // target at this offset with exactly those methods.
         if (!sharersCheckedOffline && (_sharedBodies ??= SharedBodies()).TryGetValue(body, out var sharers) &&
-            !Registered($"{method.DeclaringType?.Name}.{method.Name}", body.ToInt64() - module.ToInt64(), sharers.ConvertAll(MethodName)))
+            !Registered($"{method.DeclaringType?.Name}.{method.Name}", (long)body - module.ToInt64(), sharers.ConvertAll(MethodName)))
         {
             return "shared-native-method-body";
         }
@@ -219,7 +220,7 @@ internal static partial class EntryAdmission
 
     private static byte[]? FileImage(nint module, nint target)
     {
-        var rva = target.ToInt64() - module.ToInt64();
+        var rva = (long)target - (long)module;
         if (rva is < 0 or > int.MaxValue) return null;
         var path = new StringBuilder(1024);
         if (GetModuleFileName(module, path, path.Capacity) == 0) return null;

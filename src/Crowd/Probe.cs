@@ -118,8 +118,8 @@ internal static partial class Probe
     {
         // The window is looked up lazily. Flush retries at most every 10 seconds while it is still
         // missing.
-        if (_window == nint.Zero) _window = GameWindow();
-        if (_window == nint.Zero) return "window=missing";
+        if (_window == IntPtr.Zero) _window = GameWindow();
+        if (_window == IntPtr.Zero) return "window=missing";
         var asked = SetForegroundWindow(_window);
         return "asked=" + (asked ? 1 : 0) +
             ";foreground=" + (GetForegroundWindow() == _window ? 1 : 0);
@@ -130,7 +130,7 @@ internal static partial class Probe
         // Takes the first visible top-level window of this process whose class is UnityWndClass.
         // Returning false from the callback stops the enumeration there.
         var self = (uint)Environment.ProcessId;
-        var found = nint.Zero;
+        var found = IntPtr.Zero;
         var name = new StringBuilder(64);
         EnumWindows((handle, _) =>
         {
@@ -141,7 +141,7 @@ internal static partial class Probe
             if (name.ToString() != "UnityWndClass") return true;
             found = handle;
             return false;
-        }, nint.Zero);
+        }, IntPtr.Zero);
         return found;
     }
 
@@ -209,7 +209,7 @@ internal static partial class Probe
             .Append("\tframe_ms_max=").Append(F(_windowMax))
             .Append("\tmain_cpu_ms=").Append(main < 0 || _mainCpu < 0 ? "unavailable" : F((main - _mainCpu) / 10000.0 / Math.Max(1, _frames)))
             .Append("\trender_cpu_ms=").Append(render < 0 || _renderCpu < 0 ? "unavailable" : F((render - _renderCpu) / 10000.0 / Math.Max(1, _frames)))
-            .Append("\tforeground_frames=").Append(_window == nint.Zero ? "no-window" : _foregroundFrames.ToString(CultureInfo.InvariantCulture))
+            .Append("\tforeground_frames=").Append(_window == IntPtr.Zero ? "no-window" : _foregroundFrames.ToString(CultureInfo.InvariantCulture))
             .Append("\tqpc=").Append(now)
             .Append("\tgc0=").Append(GC.CollectionCount(0) - _gc0)
             .Append("\tclr_alloc_kb_frame=").Append(F((GC.GetTotalAllocatedBytes(false) - _clrAllocated) / 1024.0 / Math.Max(1, _frames)))
@@ -250,7 +250,7 @@ internal static partial class Probe
         _windowMax = 0;
         ReachableEnemies = 0;
         _foregroundFrames = 0;
-        if (_window == nint.Zero && now >= _windowSearchDue)
+        if (_window == IntPtr.Zero && now >= _windowSearchDue)
         {
             _windowSearchDue = now + 10 * Stopwatch.Frequency;
             _window = GameWindow();

@@ -7,7 +7,7 @@ namespace ForgePerformance.Crowd;
 internal enum ProbePoint
 {
     EnemySpawned, OwnSetupPrefix, RagdollOn, EnemyDestroyed, WakePropagation,
-    ReachableQuery, NavAgentOn, NavAgentOff, LightVisible, ShadowRedraw,
+    ReachableQuery, NavSwitchTransientFetch, NavSwitchPersistentFetch, LightVisible, ShadowRedraw,
     TransformSync, TransformSyncSkipped, DamageBaseUpdate, ProjectileUpdate,
     ProjectileSpawn, GameStateUpdate, GameStateFixed,
     EnemyBehaviourGroup, EnemyDetectionGroup, EnemyLocomotionGroup,

@@ -218,9 +218,9 @@ internal sealed class ClosedDoorDepth
         _flipped = new nint[edges.Count];
         _graph = new(nodes.Count, firstNode, secondNode);
         _cameraField = IL2CPP.GetIl2CppField(Il2CppClassPointerStore<CullingSystem.C_Camera>.NativeClassPtr, "Current");
-        if(_cameraField == nint.Zero) throw new MissingFieldException("C_Camera", "Current");
+        if(_cameraField == 0) throw new MissingFieldException("C_Camera", "Current");
         // Reset so the cached node and version match no earlier computation.
-        _lastNode = nint.Zero;
+        _lastNode = 0;
         _lastVersion = -1;
     }
 
@@ -235,7 +235,7 @@ internal sealed class ClosedDoorDepth
         {
             nint camera = 0;
             IL2CPP.il2cpp_field_static_get_value(_cameraField, &camera);
-            var agent = camera == 0 ? 0 : Marshal.ReadIntPtr(camera, CameraCullAgent);
+            nint agent = camera == 0 ? 0 : Marshal.ReadIntPtr(camera, CameraCullAgent);
             if(agent == 0) return;
             var node = Marshal.ReadIntPtr(agent, CullerCurrentNode);
             if(node != _lastNode || _version != _lastVersion) Recompute(node);

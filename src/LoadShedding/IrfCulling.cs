@@ -1,3 +1,4 @@
+using System.Runtime.InteropServices;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 
 namespace ForgePerformance.LoadShedding;
@@ -107,6 +108,47 @@ internal static class IrfCulling
         camera = main;
         // The counter only increases when a camera was actually substituted.
         ++_redirected;
+    }
+
+    /// <summary>The LateUpdate prefix's test: a static feature whose fixed bounds lie wholly outside
+    /// the main camera's view skips its update and draw.</summary>
+    internal static unsafe bool ShouldSkip(nint feature)
+    {
+        nint renderer = Marshal.ReadIntPtr(feature, FeatureRenderer);
+        if (renderer == 0 || MainCamera() is not { } main) return false;
+        // The planes are loaded once a frame: 1 loaded, 2 failed.
+        if (_planeState == 0) _planeState = LoadPlanes(main) ? 1 : 2;
+        if (_planeState != 1) return false;
+        ++_considered;
+        var bounds = (float*)(renderer + RendererStaticBounds);
+        var skip = IrfSkipPolicy.CanSkip(*(bool*)(feature + FeatureDynamicTransforms),
+            Marshal.ReadIntPtr(feature, FeatureEnemyRoot) != IntPtr.Zero, *(bool*)(renderer + RendererUpdatedOnce),
+            *(bool*)(feature + FeatureForceStatic) || *(bool*)(renderer + RendererGameObjectIsStatic), Planes,
+            _cameraX, _cameraY, _cameraZ, bounds[0], bounds[1], bounds[2], bounds[3], bounds[4], bounds[5]);
+        if (skip) ++_skipped;
+        return skip;
+    }
+
+    /// <summary>The renderer Update prefix: plants compute spring and sway on even frames only, and
+    /// the update that runs gets the skipped frame's time added. Returns whether the update runs.</summary>
+    internal static unsafe bool PhysicsUpdate(nint renderer, ref float deltaTime)
+    {
+        nint feature = Marshal.ReadIntPtr(renderer, RendererFeature);
+        nint descriptor = feature == 0 ? 0 : Marshal.ReadIntPtr(feature, FeatureDescriptor);
+        // Moving transforms, enemy-bound features and those without spring physics keep every frame,
+        // as does a renderer that has not yet placed its instances.
+        var halved = descriptor != 0 && Marshal.ReadIntPtr(descriptor, DescriptorSpringBehaviour) != IntPtr.Zero
+            && !*(bool*)(feature + FeatureDynamicTransforms) && !*(bool*)(feature + FeatureDisablePhysics)
+            && Marshal.ReadIntPtr(feature, FeatureEnemyRoot) == IntPtr.Zero && *(bool*)(renderer + RendererUpdatedOnce);
+        if (halved && (_frame & 1) != 0)
+        {
+            SkippedAt[renderer] = _frame;
+            ++_physicsSkipped;
+            return false;
+        }
+        if (SkippedAt.Remove(renderer, out var skipped) && skipped == _frame - 1) deltaTime += _previousDelta;
+        ++_physicsUpdates;
+        return true;
     }
 
     /// <summary>Loads the camera frustum planes in Plane x/y/z/d order, through a buffer allocated

@@ -122,7 +122,7 @@ internal sealed class LoadSheddingController
         // The install is refused before Current is set or any hook is placed, unless the module
         // check returns a nonzero handle.
         if (NativeModuleFingerprint.Verified("GameAssembly.dll", "C6A5C3CD8CA5FE2A8C1A71A3D107663E8CBF01404820DBBDA2EA10C4BFD7BF55", out var reason)
-            == nint.Zero)
+            == IntPtr.Zero)
             throw new InvalidOperationException("Load shedding refuses an unverified game assembly: " + reason);
         SheddingHooks.VerifyLayout(Settings);
         Current = this;
@@ -481,7 +481,7 @@ internal sealed class LoadSheddingController
         var evict = _order.Enabled(pointer);
         // Zero means the limit is not reached. A pointer that is no longer in the map is not
         // disabled.
-        if (evict == nint.Zero || !_ragdolls.TryGetValue(evict, out var oldest)) return;
+        if (evict == IntPtr.Zero || !_ragdolls.TryGetValue(evict, out var oldest)) return;
         _evicting = true;
         try { oldest.SetRagdollEnabled(false); _ragdollEvicted++; }
         finally { _evicting = false; }

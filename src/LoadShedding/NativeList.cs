@@ -1,11 +1,11 @@
+namespace ForgePerformance.LoadShedding;
+
 using System;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using Il2CppInterop.Runtime;
 using Il2CppInterop.Runtime.InteropTypes;
 using Il2CppSystem.Collections.Generic;
-
-namespace ForgePerformance.LoadShedding;
 
 /// <summary>
 /// Reads fields of a native List&lt;T&gt; at offsets resolved once per T. There is no bounds check,

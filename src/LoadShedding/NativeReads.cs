@@ -28,8 +28,8 @@ internal static unsafe class NativeReads {
     /// instead of reading wrong memory. The checked cast throws if the offset exceeds int.
     /// </summary>
     internal static int Offset(nint type, string name) {
-        var field = type == nint.Zero ? nint.Zero : IL2CPP.GetIl2CppField(type, name);
-        if (field == nint.Zero) throw new MissingFieldException("Load shedding native field missing: " + name);
+        var field = type == IntPtr.Zero ? IntPtr.Zero : IL2CPP.GetIl2CppField(type, name);
+        if (field == IntPtr.Zero) throw new MissingFieldException("Load shedding native field missing: " + name);
         return checked((int)IL2CPP.il2cpp_field_get_offset(field));
     }
 }

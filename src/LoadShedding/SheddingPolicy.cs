@@ -125,6 +125,19 @@ internal sealed class RagdollOrder
         return displaced;
     }
 
+    /// <summary>Drops a ragdoll that was disabled or hidden; the others keep their order.</summary>
+    internal void Disabled(IntPtr value)
+    {
+        var index = Array.IndexOf(_values, value, 0, Count);
+        if (index < 0)
+        {
+            return;
+        }
+
+        Array.Copy(_values, index + 1, _values, index, --Count - index);
+        _values[Count] = IntPtr.Zero;
+    }
+
     internal void Clear()
     {
         Array.Clear(_values, 0, Count);

@@ -120,7 +120,7 @@ internal sealed class WindCapacityGuard
     private Entry CreateEntry(WindVolumeAffector affector)
     {
         var pointer = WindNativePointers.Transform(affector);
-        if (pointer == nint.Zero) throw new InvalidOperationException("The WindVolume object has no Transform.");
+        if (pointer == 0) throw new InvalidOperationException("The WindVolume object has no Transform.");
         // Wrappers are cached per native pointer. A cached wrapper whose object was destroyed
         // compares equal to null and is rebuilt.
         if (!_transforms.TryGetValue(pointer, out var transform) || transform == null)
@@ -222,7 +222,7 @@ internal sealed class WindCapacityGuard
         try
         {
             var pointer = WindNativePointers.Registry();
-            if (pointer == nint.Zero) return true;
+            if (pointer == 0) return true;
             if (_currentRegistry?.Pointer != pointer) _currentRegistry = WindNativePointers.WrapRegistry(pointer);
             var instances = _currentRegistry;
             var count = instances.Count;
@@ -231,11 +231,11 @@ internal sealed class WindCapacityGuard
             // Each scope holds one unfinished update's set; a nested update past four is refused.
             var scope = Array.Find(_scopes, free => free.Instances is null);
             var cameraPointer = WindNativePointers.Camera(camera);
-            if (scope is null || cameraPointer == nint.Zero) { ++Refused; return false; }
+            if (scope is null || cameraPointer == 0) { ++Refused; return false; }
             _cameras.TryGetValue(camera.Pointer, out var view);
             var native = view?.NativeCamera.Pointer == cameraPointer ? view.NativeCamera : WindNativePointers.WrapCamera(camera, cameraPointer);
             var transformPointer = WindNativePointers.Transform(native);
-            if (transformPointer == nint.Zero) { ++Refused; return false; }
+            if (transformPointer == 0) { ++Refused; return false; }
             var transform = view?.Transform.Pointer == transformPointer ? view.Transform : WindNativePointers.WrapTransform(native, transformPointer);
             if (view is null || !view.Matches(camera, native, transform)) _cameras[camera.Pointer] = view = new(camera, native, transform);
             RefreshSnapshot(instances, count);

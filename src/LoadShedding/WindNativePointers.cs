@@ -31,7 +31,7 @@ internal static class WindNativePointers
     /// </summary>
     internal static unsafe nint Registry()
     {
-        var pointer = nint.Zero;
+        var pointer = IntPtr.Zero;
         IL2CPP.il2cpp_field_static_get_value(InstancesField, &pointer);
         return pointer;
     }
@@ -49,7 +49,7 @@ internal static class WindNativePointers
 
     internal static unsafe nint Transform(Component component)
     {
-        var exception = nint.Zero;
+        var exception = IntPtr.Zero;
         var result = IL2CPP.il2cpp_runtime_invoke(TransformMethod, component.Pointer, null, ref exception);
         // Raises a native exception here, so a failed call is never taken as a pointer.
         Il2CppException.RaiseExceptionIfNecessary(exception);

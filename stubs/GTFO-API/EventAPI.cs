@@ -14,7 +14,7 @@ public sealed partial class APIPlugin : BasePlugin
     public override void Load()
     {
         _harmony = new Harmony(Info.GUID);
-        _harmony.PatchAll(typeof(GameStateHook));
+        _harmony.CreateClassProcessor(typeof(GameStateHook)).Patch();
     }
 
     public override bool Unload()

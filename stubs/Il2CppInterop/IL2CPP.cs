@@ -2,7 +2,6 @@
 // HideFromIl2Cpp and Il2CppInteropUtils: all answer from the stand-in class registry.
 using System.Reflection;
 using System.Reflection.Emit;
-using System.Runtime.ExceptionServices;
 using System.Runtime.InteropServices;
 using Il2CppInterop.Runtime;
 using Il2CppInterop.Runtime.InteropTypes;

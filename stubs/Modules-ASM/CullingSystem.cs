@@ -28,13 +28,18 @@ public partial class C_Light : C_Cullable
     public void UpdateVisible() => m_isVisible = IsRegistered && IsShown;
 }
 
-public partial class C_MovingCuller_Cullbucket : Il2CppSystem.Object
+/// <summary>The cullable a moving culler carries from node to node.</summary>
+public partial class C_MovingCuller_Cullbucket : C_Cullable
 {
     public C_MovingCuller_Cullbucket(IntPtr pointer) : base(pointer) { }
     public C_MovingCuller_Cullbucket() { }
 
-    [Il2CppField(0x10)] public bool hasShadowsEnabled { get => Read<bool>(0x10); set => Write(0x10, value); }
-    [Il2CppField(0x14)] public float shadowEnabledTime { get => Read<float>(0x14); set => Write(0x14, value); }
+    [Il2CppField(0x30)] public bool hasShadowsEnabled { get => Read<bool>(0x30); set => Write(0x30, value); }
+    [Il2CppField(0x34)] public float shadowEnabledTime { get => Read<float>(0x34); set => Write(0x34, value); }
+    public bool NeedsShadowRefresh { get => Get(false); set => Set(value); }
+    public bool m_dirtyCMDBuffer { get => Get(false); set => Set(value); }
+
+    public void SetDirtyCMDBuffer() => m_dirtyCMDBuffer = true;
 }
 
 /// <summary>A room of the culling graph: its portals and the cullables placed in it.</summary>
@@ -57,23 +62,32 @@ public partial class C_Portal : Il2CppSystem.Object
     public C_Node m_forwardsNode { get => Get<C_Node>(); set => Set(value); }
 }
 
-/// <summary>An agent that moves between nodes and takes its cullable into the node it is in.</summary>
+/// <summary>An agent that moves between nodes and takes its bucket into the node it is in.</summary>
 public partial class C_MovingCuller : MonoBehaviour
 {
     public C_MovingCuller(IntPtr pointer) : base(pointer) { }
     public C_MovingCuller() { }
 
     [Il2CppField(0x30)] public C_Node CurrentNode { get => ReadObject<C_Node>(0x30); set => WriteObject(0x30, value); }
-    public C_Cullable m_cullable { get => Get<C_Cullable>(); set => Set(value); }
+    public C_MovingCuller_Cullbucket Culler { get => Get<C_MovingCuller_Cullbucket>(); set => Set(value); }
+    public bool IsShown => Culler?.IsShown ?? false;
     public C_Node m_placedIn { get => Get<C_Node>(); set => Set(value); }
+    public int refreshes { get => Get(0); set => Set(value); }
 
     public void Update()
     {
         var node = CurrentNode;
-        if (m_cullable == null || node?.Pointer == m_placedIn?.Pointer) return;
-        m_placedIn?.m_cullables?.Remove(m_cullable);
-        node?.m_cullables?.Add(m_cullable);
+        if (Culler == null || node?.Pointer == m_placedIn?.Pointer) return;
+        m_placedIn?.m_cullables?.Remove(Culler);
+        node?.m_cullables?.Add(Culler);
         m_placedIn = node;
+    }
+
+    /// <summary>Looks the culler's node up again; the stand-in keeps the node it was given.</summary>
+    public void RefreshNode(eDimensionIndex dimensionIndex)
+    {
+        refreshes++;
+        Update();
     }
 }
 

@@ -163,13 +163,30 @@ public partial class InfectionSpitter : MonoBehaviour
     public void Awake() => m_renderer ??= GetComponentInChildren<Renderer>(true);
 }
 
+/// <summary>A flyer's animation: its flesh bulbs own a material of their own.</summary>
+public partial class FlyerAnimationController : MonoBehaviour
+{
+    public FlyerAnimationController(IntPtr pointer) : base(pointer) { }
+    public FlyerAnimationController() { }
+
+    public FleshBulbs m_fleshBulbs { get => Get<FleshBulbs>(); set => Set(value); }
+}
+
+public partial class FleshBulbs : Il2CppSystem.Object
+{
+    public FleshBulbs(IntPtr pointer) : base(pointer) { }
+    public FleshBulbs() { }
+
+    public Material m_material { get => Get<Material>(); set => Set(value); }
+}
+
 /// <summary>The lightning curves the weather loads the first time a level with lightning is generated.</summary>
 public static class AnimationCurves
 {
-    private static AnimationCurve[] s_lightning;
+    public static AnimationCurve[] s_lightningStrikes;
     public static int loads;
 
-    public static AnimationCurve[] LightningStrikes => s_lightning ??= LoadLightning();
+    public static AnimationCurve[] LightningStrikes => s_lightningStrikes ??= LoadLightning();
 
     private static AnimationCurve[] LoadLightning()
     {

@@ -188,22 +188,22 @@ namespace Enemies
             return group;
         }
 
-        public UpdateBehaviourGroup m_behaviourUpdatesClose => Group<UpdateBehaviourGroup>(10);
-        public UpdateBehaviourGroup m_behaviourUpdatesNear => Group<UpdateBehaviourGroup>(5);
-        public UpdateBehaviourGroup m_behaviourUpdatesFar => Group<UpdateBehaviourGroup>(2);
-        public UpdateDetectionGroup m_detectionUpdatesClose => Group<UpdateDetectionGroup>(20);
-        public UpdateDetectionGroup m_detectionUpdatesNear => Group<UpdateDetectionGroup>(8);
-        public UpdateDetectionGroup m_detectionUpdatesFar => Group<UpdateDetectionGroup>(2);
-        public UpdateNetworkGroup m_networkUpdatesClose => Group<UpdateNetworkGroup>(24);
-        public UpdateNetworkGroup m_networkUpdatesNear => Group<UpdateNetworkGroup>(6);
-        public UpdateNetworkGroup m_networkUpdatesFar => Group<UpdateNetworkGroup>(2);
-        public UpdateLocomotionGroup m_locomotionUpdatesClose => Group<UpdateLocomotionGroup>(40);
-        public UpdateLocomotionGroup m_locomotionUpdatesNear => Group<UpdateLocomotionGroup>(20);
-        public UpdateLocomotionGroup m_locomotionUpdatesFar => Group<UpdateLocomotionGroup>(10);
-        public FixedUpdateLocomotionGroup m_fixedLocomotionUpdatesClose => Group<FixedUpdateLocomotionGroup>(10);
-        public FixedUpdateLocomotionGroup m_fixedLocomotionUpdatesNear => Group<FixedUpdateLocomotionGroup>(4);
-        public FixedUpdateLocomotionGroup m_fixedLocomotionUpdatesFar => Group<FixedUpdateLocomotionGroup>(2);
-        public UpdateNodeGroup m_nodeUpdates => Group<UpdateNodeGroup>(2);
+        public SteppedUpdateGroup m_behaviourUpdatesClose => Group<UpdateBehaviourGroup>(10);
+        public SteppedUpdateGroup m_behaviourUpdatesNear => Group<UpdateBehaviourGroup>(5);
+        public SteppedUpdateGroup m_behaviourUpdatesFar => Group<UpdateBehaviourGroup>(2);
+        public SteppedUpdateGroup m_detectionUpdatesClose => Group<UpdateDetectionGroup>(20);
+        public SteppedUpdateGroup m_detectionUpdatesNear => Group<UpdateDetectionGroup>(8);
+        public SteppedUpdateGroup m_detectionUpdatesFar => Group<UpdateDetectionGroup>(2);
+        public SteppedUpdateGroup m_networkUpdatesClose => Group<UpdateNetworkGroup>(24);
+        public SteppedUpdateGroup m_networkUpdatesNear => Group<UpdateNetworkGroup>(6);
+        public SteppedUpdateGroup m_networkUpdatesFar => Group<UpdateNetworkGroup>(2);
+        public SteppedUpdateGroup m_locomotionUpdatesClose => Group<UpdateLocomotionGroup>(40);
+        public SteppedUpdateGroup m_locomotionUpdatesNear => Group<UpdateLocomotionGroup>(20);
+        public SteppedUpdateGroup m_locomotionUpdatesFar => Group<UpdateLocomotionGroup>(10);
+        public SteppedUpdateGroup m_fixedLocomotionUpdatesClose => Group<FixedUpdateLocomotionGroup>(10);
+        public SteppedUpdateGroup m_fixedLocomotionUpdatesNear => Group<FixedUpdateLocomotionGroup>(4);
+        public SteppedUpdateGroup m_fixedLocomotionUpdatesFar => Group<FixedUpdateLocomotionGroup>(2);
+        public SteppedUpdateGroup m_nodeUpdates => Group<UpdateNodeGroup>(2);
     }
 }
 

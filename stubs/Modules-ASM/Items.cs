@@ -80,9 +80,11 @@ public partial class DebrisSpawner : MonoBehaviour
 
     public Il2CppSystem.Collections.Generic.List<DestructionObjects> m_destructionObjects { get => Get<Il2CppSystem.Collections.Generic.List<DestructionObjects>>(); set => Set(value); }
 
-    public void RunSequence() => RunSequence(transform);
+    public void RunSequence() => Scatter();
 
-    public void RunSequence(Transform align)
+    public void RunSequence(Transform align) => Scatter();
+
+    private void Scatter()
     {
         if (m_destructionObjects == null) return;
         foreach (var entry in m_destructionObjects)

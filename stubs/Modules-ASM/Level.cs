@@ -17,22 +17,17 @@ namespace LevelGeneration
         public Expedition.SubComplex m_assignedSubComplexFromZone { get => Get(Expedition.SubComplex.All); set => Set(value); }
     }
 
-    /// <summary>A terminal: its poster callbacks outlive it unless the poster is reset.</summary>
+    /// <summary>A terminal: the build-done callback its poster registered outlives it unless the poster is reset.</summary>
     public partial class LG_ComputerTerminal : MonoBehaviour
     {
         public LG_ComputerTerminal(IntPtr pointer) : base(pointer) { }
         public LG_ComputerTerminal() { }
 
-        public Il2CppSystem.Action m_onPosterChanged { get => Get<Il2CppSystem.Action>(); set => Set(value); }
-        public bool m_posterActive { get => Get(false); set => Set(value); }
+        public Il2CppSystem.Action m_onBuildDone { get => Get<Il2CppSystem.Action>(); set => Set(value); }
 
-        public void ResetPosterToDefaultState()
-        {
-            m_posterActive = false;
-            m_onPosterChanged = null;
-        }
+        public void ResetPosterToDefaultState() => m_onBuildDone = null;
 
-        public void OnDestroy() => m_posterActive = false;
+        public void OnDestroy() { }
     }
 }
 

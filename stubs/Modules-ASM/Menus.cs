@@ -12,7 +12,7 @@ namespace CellMenu
         public Il2CppSystem.Action<int, bool> OnBtnHover { get => Get<Il2CppSystem.Action<int, bool>>(); set => Set(value); }
     }
 
-    /// <summary>A menu list: resetting its headers destroys the header items but keeps them listed.</summary>
+    /// <summary>A menu list: resetting its headers hides the old header items but keeps them listed.</summary>
     public partial class CM_ScrollWindow : MonoBehaviour
     {
         public CM_ScrollWindow(IntPtr pointer) : base(pointer) { }
@@ -23,7 +23,7 @@ namespace CellMenu
         public void ResetHeaders()
         {
             if (m_itemList == null) return;
-            foreach (var item in m_itemList) if (item != null) Object.Destroy(item.gameObject);
+            foreach (var item in m_itemList) if (item != null) item.gameObject.SetActive(false);
         }
     }
 }
@@ -41,7 +41,7 @@ public partial class UI_Apply : MonoBehaviour
 
     public static void ApplySetttings()
     {
-        foreach (var ui in Object.FindObjectsOfType<UI_Apply>()) ApplySetttings(ui);
+        foreach (var ui in UnityEngine.Object.FindObjectsOfType<UI_Apply>()) ApplySetttings(ui);
     }
 
     public static void ApplySetttings(UI_Apply ui)
@@ -70,7 +70,7 @@ public partial class PUI_WardenIntel : MonoBehaviour
     public PUI_WardenIntel(IntPtr pointer) : base(pointer) { }
     public PUI_WardenIntel() { }
 
-    public Il2CppSystem.Collections.Generic.List<string> m_subObjectiveMessageQueue { get => Get<Il2CppSystem.Collections.Generic.List<string>>(); set => Set(value); }
+    public Il2CppSystem.Collections.Generic.List<Il2CppSystem.String> m_subObjectiveMessageQueue { get => Get<Il2CppSystem.Collections.Generic.List<Il2CppSystem.String>>(); set => Set(value); }
 
     public void ResetSubObjectiveMesssagQueue() => m_subObjectiveMessageQueue?.Clear();
 }
