@@ -162,6 +162,7 @@ public sealed class Plugin : BasePlugin
         }
         // Runs whether or not Install was called at load.
         Do(CrowdPatches.Uninstall);
+        Do(Probe.Stop);
         if (_quitting != null)
         {
             if (Do(() => UnityEngine.Application.quitting -= _quitting))

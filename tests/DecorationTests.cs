@@ -125,6 +125,8 @@ public sealed class DecorationTests
         var far = Prop(node, 30, Additive).m_cullable;
         var opaque = Prop(node, 30).m_cullable;
         var camera = Camera(node);
+        camera.RunVisibilityOnPreCull();
+        Assert.All(node.m_cullables, c => Assert.True(c.IsShown));
         host.EnterLevel();
         camera.RunVisibilityOnPreCull();
         Assert.Equal(new[] { true, false, true }, new[] { near, far, opaque }.Select(c => c.IsShown));

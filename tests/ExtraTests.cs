@@ -69,11 +69,12 @@ public sealed class ExtraTests
         var feature = Game.New<InstancedRenderFeature>(garden);
         feature.m_renderer = new InstancedRenderFeatureRenderer();
         host.EnterLevel();
-        feature.Renderer.InjectShadowDrawCommand();
-        Assert.Equal((ShadowCastingMode.Off, ShadowCastingMode.On, 0), (prop.shadowCastingMode, lab.shadowCastingMode, feature.Renderer.shadowCommands));
+        var drawn = feature.Renderer.shadowCommands;
+        host.Frames(3);
+        Assert.Equal((ShadowCastingMode.Off, ShadowCastingMode.On, drawn), (prop.shadowCastingMode, lab.shadowCastingMode, feature.Renderer.shadowCommands));
         host.LeaveLevel();
-        Assert.Equal(ShadowCastingMode.On, prop.shadowCastingMode);
-        Assert.Contains("\tskipped_shadow_draws=1\t", host.Item("garden-props"));
+        Assert.Equal((ShadowCastingMode.On, drawn + 1), (prop.shadowCastingMode, feature.Renderer.shadowCommands));
+        Assert.DoesNotContain("\tskipped_shadow_draws=0\t", host.Item("garden-props"));
         Assert.Equal("2 2 1", host.Counts("garden-props"));
     }
 

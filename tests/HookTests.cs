@@ -55,7 +55,7 @@ public sealed class HookTests
             host.Frames(2);
             Assert.True(hidden.m_renderer.draws >= hiddenDraws + 2);
         }
-        foreach (var o in new Object[] { camera, seen, hidden }) Object.Destroy(o.gameObject);
+        foreach (var o in new Component[] { camera, seen, hidden }) Object.Destroy(o.gameObject);
     }
 
     [Fact]
@@ -79,7 +79,7 @@ public sealed class HookTests
             host.Frames(4);
             Assert.Equal(steps + 4, plant.m_renderer.physicsSteps);
         }
-        foreach (var o in new Object[] { camera, plant, moving }) Object.Destroy(o.gameObject);
+        foreach (var o in new Component[] { camera, plant, moving }) Object.Destroy(o.gameObject);
     }
 
     [Fact]

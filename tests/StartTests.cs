@@ -67,7 +67,8 @@ public sealed class StartTests
             host.Frames(5);
             host.Unload();
             Assert.True(QualitySettings.softParticles);
-            Assert.Empty(Harmony.GetAllPatchedMethods());
+            // Lib.Harmony keeps an unpatched method listed with no owner left.
+            Assert.Empty(Harmony.GetAllPatchedMethods().SelectMany(method => Harmony.GetPatchInfo(method).Owners));
         }
         using var quit = new TestHost();
         quit.EnterLevel();

@@ -127,7 +127,7 @@ public sealed class WindDoorTests
         Assert.Contains(host.Lines("load_shedding"), line => line.Contains("item=closed-door-depth") && line.Contains("portal_closes_total=2"));
         Object.Destroy(door.gameObject);
         Object.Destroy(agent.gameObject);
-        AIG_CourseNode.s_allNodes = null;
+        (AIG_CourseNode.s_allNodes, C_Camera.Current) = (null, null);
     }
 
     [Fact]

@@ -63,6 +63,119 @@ internal static unsafe class ProbeNative
     static ulong[] _lastCalls = Array.Empty<ulong>();
     static double[] _ms = Array.Empty<double>();
     static double[] _lastMs = Array.Empty<double>();
+
+    /// <summary>
+    /// Loads the companion from the plug-in's folder once per process and starts it for a session:
+    /// it samples the main thread, and the JIT map lets those samples name managed code.
+    /// </summary>
+    internal static void Start(string folder, nint window)
+    {
+        _folder = folder;
+        if (!Loaded)
+        {
+            // A missing companion leaves the probe without native counters; the session goes on.
+            if (!NativeLibrary.TryLoad(Path.Combine(Path.GetDirectoryName(typeof(ProbeNative).Assembly.Location)!, FileName), out var library)) return;
+            nint Export(string name) => NativeLibrary.GetExport(library, name);
+            _start = (delegate* unmanaged[Cdecl]<char*, uint*, int, int, int>)Export("ProbeStart");
+            _stop = (delegate* unmanaged[Cdecl]<void>)Export("ProbeStop");
+            _installD3D = (delegate* unmanaged[Cdecl]<void*, int>)Export("ProbeInstallD3D");
+            _capture = (delegate* unmanaged[Cdecl]<int, int>)Export("ProbeCapture");
+            _captureState = (delegate* unmanaged[Cdecl]<int>)Export("ProbeCaptureState");
+            _counters = (delegate* unmanaged[Cdecl]<ulong*, double*, ulong*, ulong*, uint*, int>)Export("ProbeCounters");
+            _counterName = (delegate* unmanaged[Cdecl]<int, nint>)Export("ProbeCounterName");
+            _samples = (delegate* unmanaged[Cdecl]<ulong>)Export("ProbeSamples");
+            _event = Export("ProbeRenderEvent");
+            _eventData = Export("ProbeRenderEventAndData");
+            var count = _counters(null, null, null, null, null);
+            _names = new string[count];
+            for (var i = 0; i < count; i++) _names[i] = Marshal.PtrToStringAnsi(_counterName(i)) ?? "counter" + i;
+            _calls = new ulong[count];
+            _lastCalls = new ulong[count];
+            _ms = new double[count];
+            _lastMs = new double[count];
+            Loaded = true;
+        }
+        _mainThread = GetCurrentThreadId();
+        var thread = _mainThread;
+        fixed (char* path = folder) _sampling = _start(path, &thread, 1, 10) != 0;
+        _d3d = _installD3D((void*)window) != 0;
+        if (_sampling) _jit = new JitMap(Path.Combine(folder, "ForgePerformance_jit.map"));
+        // The companion's totals run on across sessions, so the first line counts from here.
+        Read();
+    }
+
+    internal static string State => !Loaded ? "missing" : "loaded;d3d=" + (_d3d ? 1 : 0) + ";sampling=" + (_sampling ? 1 : 0);
+
+    /// <summary>Tells the companion of each frame; labels stay on the cameras only while a capture runs.</summary>
+    internal static void Frame(int index)
+    {
+        if (!Loaded) return;
+        GL.IssuePluginEvent(_event, index);
+        if (Labels.Count > 0 && _captureState() <= 0) RemoveLabels();
+    }
+
+    /// <summary>Reads the companion's totals; the window's figures are these less the last ones.</summary>
+    static void Read()
+    {
+        (_calls, _lastCalls, _ms, _lastMs) = (_lastCalls, _calls, _lastMs, _ms);
+        (_lastInstances, _lastIndices) = (_instances, _indices);
+        var count = (uint)_calls.Length;
+        ulong instances, indices;
+        fixed (ulong* calls = _calls)
+        fixed (double* ms = _ms)
+            _counters(calls, ms, &instances, &indices, &count);
+        (_instances, _indices) = (instances, indices);
+    }
+
+    internal static void Append(StringBuilder text, int frames)
+    {
+        if (!Loaded) return;
+        Read();
+        for (var i = 0; i < _names.Length; i++)
+            text.Append("\tnative_").Append(_names[i]).Append("_n=").Append(_calls[i] - _lastCalls[i])
+                .Append("\tnative_").Append(_names[i]).Append("_ms=").Append(F(_ms[i] - _lastMs[i]));
+        text.Append("\tnative_instances_frame=").Append(F((_instances - _lastInstances) / (double)Math.Max(1, frames)))
+            .Append("\tnative_indices_frame=").Append(F((_indices - _lastIndices) / (double)Math.Max(1, frames)));
+        if (_sampling) text.Append("\tnative_samples=").Append(_samples());
+    }
+
+    /// <summary>Captures the next frames, with each camera's passes labelled so the capture shows them.</summary>
+    internal static string Capture(int frames)
+    {
+        if (!Loaded) return "refused: the native probe is not loaded";
+        if (_capture(frames) == 0) return frames <= 0 ? "refused: Capture needs at least one frame" : "refused: a capture is running";
+        RemoveLabels();
+        foreach (var camera in UnityEngine.Object.FindObjectsOfType<Camera>())
+            foreach (var mark in Events)
+            {
+                var buffer = new CommandBuffer { name = "ForgePerformance " + mark };
+                buffer.IssuePluginEventAndData(_eventData, (int)mark, camera.Pointer);
+                camera.AddCommandBuffer(mark, buffer);
+                Labels.Add((camera, mark, buffer));
+            }
+        return "capture=started;frames=" + frames + ";labels=" + Labels.Count;
+    }
+
+    internal static string CaptureState()
+    {
+        if (!Loaded) return "capture=unavailable";
+        var left = _captureState();
+        return (left > 0 ? "capture=running;frames_left=" + left : "capture=idle") + ";labels=" + Labels.Count;
+    }
+
+    /// <summary>Ends the session's native part: labels off the cameras, sampler stopped, JIT map written.</summary>
+    internal static string Finish()
+    {
+        if (!Loaded) return "native=unavailable";
+        RemoveLabels();
+        _stop();
+        _sampling = false;
+        var reply = "finished=1;samples=" + _samples() + ";jit_map=" + (_jit == null ? "none" : Path.Combine(_folder, "ForgePerformance_jit.map"));
+        _jit?.Flush();
+        _jit?.Dispose();
+        _jit = null;
+        return reply;
+    }
     /// <summary>
     /// Writes one line per method load from the runtime's event source: hex start address, size,
     /// then namespace.method. Native samples can then be mapped to managed code.

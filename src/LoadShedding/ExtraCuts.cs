@@ -802,6 +802,8 @@ internal sealed class ExtraCuts
 
     internal void MirrorBefore()
     {
+        // Only while the cut holds: the restore's own ApplySetttings must keep the saved values.
+        if (!_mirrorSaved) return;
         try
         {
             UI_Apply.s_mirrorOpacity = 0f;

@@ -95,7 +95,7 @@ public partial class ConfigFile
 
     public string ConfigFilePath { get; }
 
-    public void Reload()
+    private void Reload()
     {
         var section = "";
         foreach (var raw in File.ReadAllLines(ConfigFilePath))

@@ -9,14 +9,13 @@ public partial class AmbientParticles : MonoBehaviour
     public AmbientParticles() { }
 
     public int instanceCount { get => Get(0); set => Set(value); }
-    /// <summary>Motes alive and the time simulated since the last reset.</summary>
-    public int liveParticles { get => Get(0); set => Set(value); }
+    /// <summary>Seconds of mote motion simulated since the last reset.</summary>
     public float simulatedTime { get => Get(0f); set => Set(value); }
 
     public void Start() => ResetSystem();
     public void Update() => UpdateSystem(Time.deltaTime);
     public void UpdateSystem(float deltaTime) => simulatedTime += deltaTime;
-    public void ResetSystem() { liveParticles = Math.Max(0, instanceCount); simulatedTime = 0f; }
+    public void ResetSystem() => simulatedTime = 0f;
 }
 
 namespace AirParticleSystem
@@ -30,11 +29,10 @@ namespace AirParticleSystem
         public int m_maxParticles { get => Get(0); set => Set(value); }
         /// <summary>Particles the buffers are sized for, and draw commands collected so far.</summary>
         public int m_bufferParticles { get => Get(0); set => Set(value); }
-        public bool m_prewarmed { get => Get(false); set => Set(value); }
         public int m_commands { get => Get(0); set => Set(value); }
 
         public void Start() => InitializeAndPrewarmBuffers();
-        public void InitializeAndPrewarmBuffers() { NotifyConfigChange(); m_prewarmed = true; }
+        public void InitializeAndPrewarmBuffers() => NotifyConfigChange();
         public void NotifyConfigChange() => m_bufferParticles = (int)(m_maxParticles * m_throttle);
         public void CollectCommands(CommandBuffer opaque, CommandBuffer transparent) => m_commands += m_bufferParticles > 0 ? 1 : 0;
     }
@@ -91,6 +89,7 @@ public partial class WeaponShellManager : MonoBehaviour
             {
                 case 0:
                     shell = new GameObject("Shell");
+                    shell.transform.position = position;
                     Shells.Add(shell);
                     __1__state = 1;
                     return true;

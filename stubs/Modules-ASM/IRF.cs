@@ -74,19 +74,16 @@ public partial class InstancedRenderFeatureRenderer : Il2CppSystem.Object
     /// <summary>Spring and sway steps computed, and the time they covered.</summary>
     public int physicsSteps { get => Get(0); set => Set(value); }
     public float swayTime { get => Get(0f); set => Set(value); }
-    public float springOffset { get => Get(0f); set => Set(value); }
     public int draws { get => Get(0); set => Set(value); }
     public Camera drawnCamera { get => Get<Camera>(); set => Set(value); }
     public int shadowCommands { get => Get(0); set => Set(value); }
 
-    /// <summary>Integrates the spring (damped back to rest) and advances the sway phase by deltaTime.</summary>
+    /// <summary>Steps the spring and sway of a plant's instances over deltaTime.</summary>
     public void Update(float deltaTime)
     {
-        var spring = m_irf?.m_descriptor?.SpringBehaviour;
-        if (spring == null || m_irf.m_disablePhysics) return;
+        if (m_irf?.m_descriptor?.SpringBehaviour == null || m_irf.m_disablePhysics) return;
         physicsSteps++;
         swayTime += deltaTime;
-        springOffset *= MathF.Exp(-spring.damping * deltaTime);
     }
 
     /// <summary>Draws the instances into the camera; a null camera draws into every camera that renders the layer.</summary>
@@ -113,8 +110,6 @@ public partial class InstancedSpringBehaviour : Il2CppSystem.Object
 {
     public InstancedSpringBehaviour(IntPtr pointer) : base(pointer) { }
     public InstancedSpringBehaviour() { }
-
-    public float damping { get => Get(4f); set => Set(value); }
 }
 
 public partial class InstancedRenderFeatureController : Il2CppSystem.Object

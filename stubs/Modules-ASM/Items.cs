@@ -42,15 +42,9 @@ public partial class CellSoundPlayer : Il2CppSystem.Object
     public CellSoundPlayer(IntPtr pointer) : base(pointer) { }
     public CellSoundPlayer() { }
 
-    public static int s_pooled;
     public bool m_recycled { get => Get(false); set => Set(value); }
 
-    public void Recycle()
-    {
-        if (m_recycled) return;
-        m_recycled = true;
-        s_pooled++;
-    }
+    public void Recycle() => m_recycled = true;
 }
 
 /// <summary>A foam ball: destroying it drops the object but not its sound player.</summary>

@@ -97,6 +97,8 @@ public partial class Dam_SyncedDamageBase : MonoBehaviour
     public Dam_SyncedDamageBase(IntPtr pointer) : base(pointer) { }
     public Dam_SyncedDamageBase() { }
 
+    // Two empty updates fold into one native body, as IL2CPP's identical-code folding does.
+    [Il2CppInterop.Runtime.Il2CppBody(Shared = "empty-update")]
     public void Update() { }
 }
 
@@ -105,6 +107,8 @@ public partial class ProjectileTargeting : MonoBehaviour
     public ProjectileTargeting(IntPtr pointer) : base(pointer) { }
     public ProjectileTargeting() { }
 
+    // Two empty updates fold into one native body, as IL2CPP's identical-code folding does.
+    [Il2CppInterop.Runtime.Il2CppBody(Shared = "empty-update")]
     public void Update() { }
 }
 

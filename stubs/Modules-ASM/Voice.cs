@@ -7,8 +7,8 @@ namespace Dissonance.Audio.Capture
         public CapturePipelineManager(IntPtr pointer) : base(pointer) { }
         public CapturePipelineManager() { }
 
+        /// <summary>Pipelines started so far.</summary>
         public int m_pipelines { get => Get(0); set => Set(value); }
-        public string m_lastReason { get => Get<string>(); set => Set(value); }
 
         /// <summary>Called every frame by the voice comms; a long frame means the microphone lost samples.</summary>
         public void Update(bool muted, float deltaTime)
@@ -17,10 +17,6 @@ namespace Dissonance.Audio.Capture
                 RestartTransmissionPipeline("Detected a frame skip, forcing capture pipeline reset (Delta Time:" + deltaTime + ")");
         }
 
-        public void RestartTransmissionPipeline(string reason)
-        {
-            m_lastReason = reason;
-            m_pipelines++;
-        }
+        public void RestartTransmissionPipeline(string reason) => m_pipelines++;
     }
 }
