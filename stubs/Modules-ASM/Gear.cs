@@ -7,7 +7,6 @@ namespace Gear;
 
 public struct pMeleeHitPacketStruct
 {
-    public float damage;
 }
 
 public partial class MeleeWeaponFirstPerson : MonoBehaviour

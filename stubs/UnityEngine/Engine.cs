@@ -8,8 +8,6 @@ namespace UnityEngine;
 
 public sealed partial class Time : Il2CppSystem.Object
 {
-    private static readonly Stopwatch Clock = Stopwatch.StartNew();
-
     public Time(IntPtr pointer) : base(pointer) { }
 
     public Time() { }
@@ -18,7 +16,6 @@ public sealed partial class Time : Il2CppSystem.Object
     public static float deltaTime { get; private set; }
     public static float unscaledDeltaTime { get; private set; }
     public static int frameCount { get; private set; }
-    public static float realtimeSinceStartup => (float)Clock.Elapsed.TotalSeconds;
     public static float fixedDeltaTime { get; set; } = 0.02f;
     public static float maximumDeltaTime { get; set; } = 1f / 3f;
 
@@ -74,8 +71,6 @@ public sealed partial class Debug : Il2CppSystem.Object
     public Debug() { }
 
     public static void Log(Il2CppSystem.Object message) => Write(LogType.Log, message);
-
-    public static void LogWarning(Il2CppSystem.Object message) => Write(LogType.Warning, message);
 
     public static void LogError(Il2CppSystem.Object message) => Write(LogType.Error, message);
 

@@ -29,9 +29,6 @@ public sealed partial class Camera : Behaviour
 
     public void RemoveCommandBuffer(CameraEvent evt, CommandBuffer buffer) =>
         Buffers.RemoveAll(entry => entry.Event == evt && entry.Buffer.Pointer == buffer.Pointer);
-
-    public Il2CppReferenceArray<CommandBuffer> GetCommandBuffers(CameraEvent evt) =>
-        new(Buffers.Where(entry => entry.Event == evt).Select(entry => entry.Buffer).ToArray());
 }
 
 public partial class Renderer : Component
@@ -149,8 +146,6 @@ public partial class Texture2D : Texture
     public bool isReadable => Get(true, "<readable>");
 
     public void SetPixel(int x, int y, Color color) => Pixels()[y * width + x] = color;
-
-    public Color GetPixel(int x, int y) => Pixels()[y * width + x];
 
     public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false)
     {

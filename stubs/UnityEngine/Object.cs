@@ -50,8 +50,6 @@ public partial class Object : Il2CppSystem.Object
         if (obj) obj.DestroyNow();
     }
 
-    public static void DestroyImmediate(Object obj) => Destroy(obj);
-
     internal virtual void DestroyNow() => Destroyed = true;
 
     /// <summary>Live objects of T; components and GameObjects only while their GameObject is active.</summary>
@@ -218,10 +216,6 @@ public partial class Transform : Component
     public Vector3 forward => rotation * new Vector3(0, 0, 1);
 
     public Transform parent { get => Get<Transform>(); set => SetParent(value); }
-
-    public int childCount => Children.Count;
-
-    public Transform GetChild(int index) => Children[index];
 
     public void SetParent(Transform parent, bool worldPositionStays = true)
     {

@@ -22,7 +22,6 @@ public partial struct LayerMask
 
     public static string LayerToName(int layer) => layer >= 0 && layer < Names.Length ? Names[layer] : "";
 
-    public static int NameToLayer(string layerName) => layerName == "" ? -1 : Array.IndexOf(Names, layerName);
 }
 
 public partial class Collider : Component

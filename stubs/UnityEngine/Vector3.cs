@@ -56,14 +56,6 @@ public partial struct Quaternion
 
     public static Quaternion identity => new(0, 0, 0, 1);
 
-    /// <summary>Rotation of <paramref name="angle"/> degrees about <paramref name="axis"/>.</summary>
-    public static Quaternion AngleAxis(float angle, Vector3 axis)
-    {
-        var half = angle * MathF.PI / 360f;
-        var v = axis.normalized * MathF.Sin(half);
-        return new(v.x, v.y, v.z, MathF.Cos(half));
-    }
-
     public static Vector3 operator *(Quaternion q, Vector3 v)
     {
         // v + 2w(u x v) + 2u x (u x v), u being the vector part.
@@ -88,7 +80,6 @@ public partial struct Plane
 
     public float distance { get => m_Distance; set => m_Distance = value; }
 
-    public float GetDistanceToPoint(Vector3 point) => Vector3.Dot(m_Normal, point) + m_Distance;
 }
 
 public partial struct Bounds
