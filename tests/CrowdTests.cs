@@ -1,6 +1,8 @@
 // The crowd options (jobs 10, 46 to 51) on a stand-in level with a local player at the origin, and
 // the update budget rules.
+using Decals;
 using Enemies;
+using FX_EffectSystem;
 using Player;
 using SNetwork;
 using UnityEngine;
@@ -81,14 +83,21 @@ public sealed class CrowdTests : IDisposable
     {
         // Made before the plug-in, so it sets enemies up ahead of the plug-in's tick in a frame.
         var allocator = Made().AddComponent<EnemyAllocator>();
+        // A blood decal past its capped lifetime: the tick returns it to its pool.
+        var decal = Made().AddComponent<FX_Decal>();
+        decal.gameObject.AddComponent<Decal>();
+        FX_Manager.s_decalPools[FX_GroupName.Impact_Blood] = new() { decal };
         using var host = new TestHost("SpawnFrameDefer = true\nSummaryLog = true");
         host.EnterLevel();
+        FX_Manager.PlayEffect(true, FX_GroupName.Impact_Blood, null, Vector3.zero, Quaternion.identity, false);
         allocator.SpawnEnemy(Enemy(5));
         allocator.SpawnEnemy(Enemy(6));
         host.Frames();
+        Assert.True(decal.m_playing);
         // A second spawn frame in a row runs its tick.
         allocator.SpawnEnemy(Enemy(7));
         host.Frames();
+        Assert.False(decal.m_playing);
         host.LeaveLevel();
         Assert.Contains("\tdeferred_ticks=1", Crowd(host));
     }
@@ -139,6 +148,9 @@ public sealed class CrowdTests : IDisposable
         Assert.Equal(2, Followed(far));
         host.LeaveLevel();
         Assert.Equal(8, Followed(far));
+        // Nothing throttled is carried into the next level.
+        host.EnterLevel();
+        Assert.Equal(8, Followed(far));
     }
 
     [Fact]
@@ -158,9 +170,10 @@ public sealed class CrowdTests : IDisposable
     {
         var game = EnemyAI.s_defaultAvoidanceType;
         using var host = new TestHost("AvoidanceQuality = true\nAvoidanceType = 0");
-        host.EnterLevel();
+        // Set up and walking before the level begins.
         var enemy = Enemy(5);
         enemy.Setup();
+        host.EnterLevel();
         host.Frames(20);
         Assert.Equal(ObstacleAvoidanceType.NoObstacleAvoidance, EnemyAI.s_defaultAvoidanceType);
         // The agent already walking is moved over too.

@@ -166,6 +166,8 @@ public sealed class ExtraTests
         Assert.False(sphere.m_renderers[0].forceRenderingOff);
         sphere.ChangeState(eFogRepellerSphereState.Destroyed);
         Assert.All(sphere.m_renderers, renderer => Assert.True(renderer.forceRenderingOff));
+        // A repeated change to Destroyed is no new spend.
+        sphere.ChangeState(eFogRepellerSphereState.Destroyed);
         host.LeaveLevel();
         Assert.Contains("\trenderers_hidden=2\t", host.Item("spent-fog-repeller"));
         Assert.Equal("1 1 0", host.Counts("spent-fog-repeller"));
@@ -201,6 +203,7 @@ public sealed class ExtraTests
     {
         var ui = Game.New<UI_Apply>();
         (UI_Apply.s_mirrorOpacity, UI_Apply.s_reflectionOpacity) = (0.5f, 0.1f);
+        UI_Apply.ApplySetttings(ui);
         using var host = new TestHost(Game.Only("GuiMirrorOff"));
         Assert.Equal((0f, 0f), (ui.m_mirrorOpacity, ui.m_reflectionOpacity));
         UI_Apply.s_mirrorOpacity = 0.5f;
@@ -247,10 +250,11 @@ public sealed class ExtraTests
         using var host = new TestHost(Game.Only("LightningPreload"));
         host.State(eGameStateName.Lobby);
         Assert.Null(AnimationCurves.s_lightningStrikes);
+        host.State(eGameStateName.Generating);
+        Assert.NotNull(AnimationCurves.s_lightningStrikes);
         host.EnterLevel();
         host.LeaveLevel();
         host.EnterLevel();
-        Assert.NotNull(AnimationCurves.s_lightningStrikes);
         Assert.Equal(loads + 1, AnimationCurves.loads);
     }
 
@@ -283,9 +287,11 @@ public sealed class ExtraTests
         Assert.Equal((null, 0, 0), (terminal.m_onBuildDone, intel.m_subObjectiveMessageQueue.Count, menu.m_itemList.Count));
         Assert.Contains("\ttext_assets=1\teffect_lights=1\tinstanced_render=0\tflyer_materials=1\tterminal_callbacks=1\thint_messages=2\tmenu_headers=1", host.Item("leak-cleanup"));
         var feature = Game.New<InstancedRenderFeature>(Game.New<LG_Geomorph>());
-        feature.m_renderer = new InstancedRenderFeatureRenderer { m_compute = new ComputeShader() };
+        var compute = new ComputeShader();
+        feature.m_renderer = new InstancedRenderFeatureRenderer { m_compute = compute };
         Object.Destroy(feature.gameObject);
         GS_AfterLevel.CleanupAfterExpedition();
+        Assert.True(compute == null);
         Assert.Contains("\tinstanced_render=1\t", host.Item("leak-cleanup"));
     }
 

@@ -74,6 +74,8 @@ public sealed class HookTests
             // The sway keeps its speed: the steps that ran covered every frame's time.
             Assert.Equal(sway + 0.2f, plant.m_renderer.swayTime, 3);
             Assert.Equal(movingSteps + 10, moving.m_renderer.physicsSteps);
+            // The level ends on an odd frame, one the half rate skips.
+            if (Time.frameCount % 2 == 0) host.Frames(1, 0.02f);
             host.LeaveLevel();
             steps = plant.m_renderer.physicsSteps;
             host.Frames(4);

@@ -372,6 +372,10 @@ internal sealed class SheddingHooks : IDisposable
     [HarmonyPatch(typeof(FogRepeller_Sphere), nameof(FogRepeller_Sphere.ChangeState))]
     private static class RepellerState
     {
+        /// <summary>
+        /// Keeps the state before the change, so a repeated change to Destroyed is not a new spend.
+        /// </summary>
+        [HarmonyPrefix] private static void Prefix(FogRepeller_Sphere __instance, out eFogRepellerSphereState __state) => __state = __instance.m_currentState;
         [HarmonyPostfix] private static void Postfix(FogRepeller_Sphere __instance, eFogRepellerSphereState state, eFogRepellerSphereState __state)
         { if (state == eFogRepellerSphereState.Destroyed && __state != eFogRepellerSphereState.Destroyed) { var c = LoadSheddingController.Current; if (c is { Active: true }) c.Extras?.RepellerSpent(__instance); } }
     }
