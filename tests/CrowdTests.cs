@@ -180,6 +180,7 @@ public sealed class CrowdTests : IDisposable
         Assert.Equal(ObstacleAvoidanceType.NoObstacleAvoidance, enemy.AI.m_navMeshAgent.obstacleAvoidanceType);
         host.LeaveLevel();
         Assert.Equal(game, EnemyAI.s_defaultAvoidanceType);
+        Assert.Equal(game, enemy.AI.m_navMeshAgent.obstacleAvoidanceType);
     }
 
     [Fact]

@@ -3,7 +3,9 @@ using BepInEx;
 using BepInEx.Unity.IL2CPP;
 using ForgePerformance.Crowd;
 using ForgePerformance.LoadShedding;
+using System.Runtime.InteropServices;
 using HarmonyLib;
+using Il2CppInterop.Common;
 using UnityEngine;
 using Xunit;
 
@@ -14,6 +16,7 @@ public sealed class StartTests
     [Fact]
     public void ConfigurationBindsDefaultsClampsAndLogsEachSetting()
     {
+        using (var quiet = new TestHost(gate: false)) Assert.Empty(quiet.Lines("performance_setting"));
         using var host = new TestHost("SummaryLog = true\nRagdollLimit = 40\nShadowDistanceFactor = 0.1", gate: false);
         var config = File.ReadAllText(host.ConfigPath);
         Assert.Contains("# Setting type: Int32\n# Default value: 4\n# Acceptable value range: From 1 to 12\nRagdollLimit = 12\n", config);
@@ -62,16 +65,26 @@ public sealed class StartTests
             Assert.False(QualitySettings.softParticles);
             host.LeaveLevel();
             Assert.True(QualitySettings.softParticles);
-            Assert.NotEmpty(host.Lines("load_shedding"));
+            // One summary line per cut, e.g. the soft-particles cut, changed and restored.
+            var items = host.Lines("load_shedding").Where(line => line.Contains("level_seq=1\t")).Select(line => line.Split('\t')[2]).ToArray();
+            Assert.Equal(items.Distinct(), items);
+            Assert.Contains(host.Lines("load_shedding"), line => line.Contains("\titem=soft-particles-off\t") && line.Contains("\tchanged=1\tskipped=0\trestored=1\t"));
             host.EnterLevel();
             host.Frames(5);
+            Assert.Contains("EvtaNix.ForgePerformance.LoadShedding", Harmony.GetAllPatchedMethods().SelectMany(method => Harmony.GetPatchInfo(method).Owners));
             host.Unload();
             Assert.True(QualitySettings.softParticles);
             // Lib.Harmony keeps an unpatched method listed with no owner left.
             Assert.Empty(Harmony.GetAllPatchedMethods().SelectMany(method => Harmony.GetPatchInfo(method).Owners));
+            // Unloaded, the plug-in no longer follows the game's states.
+            var states = host.Lines("performance_state").Length;
+            host.LeaveLevel();
+            Assert.Equal(states, host.Lines("performance_state").Length);
         }
-        using var quit = new TestHost();
+        // Started inside a built level, the level begins at once.
+        using var quit = new TestHost("", true, typeof(GTFO.API.APIPlugin));
         quit.EnterLevel();
+        quit.Loader.Execute(typeof(Plugin));
         quit.Frames(5);
         Assert.False(QualitySettings.softParticles);
         quit.Quit();
@@ -81,12 +94,34 @@ public sealed class StartTests
     [Fact]
     public void NativeHooksAreAdmittedThroughTheGameImage()
     {
-        using var host = new TestHost("ClientHiddenSyncThrottle = true");
-        Assert.DoesNotContain("type=perf_native_hook", host.Log);
+        using (var closed = new TestHost("ClientHiddenSyncThrottle = true", gate: false))
+            Assert.Contains("\tstate=refused\tcode=native-hook-prologue-refused\ttarget=Enemies.EnemyTransformSync.Update\treason=unsupported_GameAssembly.dll_sha256:", closed.Log);
+        using var host = new TestHost("ClientHiddenSyncThrottle = true", true, typeof(GTFO.API.APIPlugin));
+        // Three entries to refuse: one that decodes to pop; ret, one outside game code, one changed outside Harmony.
+        var refused = new[] { SheddingHookId.ShellMove, SheddingHookId.GardenShadow, SheddingHookId.DecalReturn };
+        var infos = refused.Select(id => (nint)Il2CppInteropUtils.GetIl2CppMethodInfoPointerFieldForGeneratedMethod(EntryAdmission.Target(SheddingHooks.PatchType(id))).GetValue(null)).ToArray();
+        var bodies = infos.Select(info => Marshal.ReadIntPtr(info)).ToArray();
+        var outside = Marshal.AllocHGlobal(64);
+        Marshal.WriteIntPtr(infos[0], bodies[0] + 17);
+        Marshal.WriteIntPtr(infos[1], outside);
+        var first = Marshal.ReadByte(bodies[2]);
+        Marshal.WriteByte(bodies[2], 0x90);
+        try { host.Loader.Execute(typeof(Plugin)); }
+        finally { Marshal.WriteIntPtr(infos[0], bodies[0]); Marshal.WriteIntPtr(infos[1], bodies[1]); Marshal.WriteByte(bodies[2], first); }
+        var lines = host.Lines("perf_native_hook");
+        Assert.Equal(3, lines.Length);
+        foreach (var reason in new[] { "unsupported-native-prologue:Return@1", "entry-outside-game-code", "entry-patched-outside-harmony" })
+            Assert.Single(lines, line => line.Contains("\tstate=refused\t") && line.EndsWith("\treason=" + reason));
         var plan = SheddingHookPlan.Create(SheddingConfiguration.Read(host.Plugin.Config, _ => { }));
         Assert.NotEmpty(plan.Hooks);
         foreach (var hook in plan.Hooks)
-            Assert.Contains("EvtaNix.ForgePerformance.LoadShedding", Harmony.GetPatchInfo(EntryAdmission.Target(SheddingHooks.PatchType(hook))).Owners);
+            Assert.Equal(!refused.Contains(hook), Harmony.GetPatchInfo(EntryAdmission.Target(SheddingHooks.PatchType(hook)))?.Owners.Contains("EvtaNix.ForgePerformance.LoadShedding") == true);
+        // A detour that writes past the six-byte window is taken out again.
+        var errors = new List<string>();
+        var original = Marshal.ReadInt64(bodies[2]);
+        Assert.False(EntryAdmission.Patch(EntryAdmission.Target(SheddingHooks.PatchType(refused[2])), "wide", new Harmony("wide"), () => Marshal.WriteInt64(bodies[2], -1), errors.Add));
+        Marshal.WriteInt64(bodies[2], original);
+        Assert.EndsWith("\ttarget=wide\treason=detour changed 8 bytes", Assert.Single(errors));
     }
 
     [Theory]

@@ -322,11 +322,11 @@ internal sealed partial class CrowdLoad
         {
             Release(entry, entry.Enemy != null);
         }
-        _enemies.Clear();
         ThrottledSyncs.Clear();
         // _host is cleared before SyncGlobals runs.
         _host = false;
         SyncGlobals();
+        _enemies.Clear();
         // The manager and vanilla budgets are forgotten, so the next level reads them again.
         _budgetManager = IntPtr.Zero;
         _vanillaBudgets = null;
