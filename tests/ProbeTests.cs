@@ -1,8 +1,11 @@
 // The probe (jobs 52 and 53): its session log, the control channel, the native companion's capture and
 // finish, and the switch rules the channel rests on.
 using System.IO.Pipes;
+using System.Text.RegularExpressions;
 using ForgePerformance.Crowd;
 using ForgePerformance.LoadShedding;
+using Player;
+using Unity.Jobs.LowLevel.Unsafe;
 using UnityEngine;
 using Xunit;
 
@@ -21,20 +24,25 @@ public sealed class ProbeTests
         for (var day = 1; day <= 12; day++) File.WriteAllText(Path.Combine(logs, $"ForgePerformance_200001{day:00}_000000_000.log"), "");
         host.Loader.Execute(typeof(Plugin));
         var state = new GameObject().AddComponent<GameStateManager>();
-        for (var until = DateTime.UtcNow.AddSeconds(0.7); DateTime.UtcNow < until; Thread.Sleep(10)) host.Frames();
+        var frames = 0;
+        for (var until = DateTime.UtcNow.AddSeconds(0.7); DateTime.UtcNow < until; Thread.Sleep(10), frames++) host.Frames();
         host.Unload();
-        host.Frames();
         // Twelve old sessions and the new one: the ten newest stay.
         var sessions = Directory.GetFiles(logs, "*.log").Order().ToArray();
         Assert.Equal(10, sessions.Length);
         Assert.EndsWith("ForgePerformance_20000104_000000_000.log", sessions[0]);
         var session = sessions[^1];
+        var text = File.ReadAllText(session);
         Assert.Single(Records(session, "perf_probe_session"));
         var windows = Records(session, "perf_probe");
         Assert.True(windows.Length >= 2);
         Assert.All(windows, line => Assert.Matches(@"\tframes=[1-9]\d*\t.*\tGameStateUpdate_n=[1-9]\d*\tGameStateUpdate_peak=1\tGameStateUpdate_ms=[\d.]+\t.*\tnative_frame_n=[1-9]", line));
+        // Every frame but the first, which starts the clock, is in a window; unloading closed the last one.
+        Assert.Equal(frames - 1, windows.Sum(line => int.Parse(Regex.Match(line, @"\tframes=(\d+)\t").Groups[1].Value)));
         // Unloaded, the probe writes no more and the session file is closed.
-        Assert.Equal(windows.Length, Records(session, "perf_probe").Length);
+        host.Frames();
+        Probe.Line("type=late");
+        Assert.Equal(text, File.ReadAllText(session));
         Assert.False(Probe.On);
         UnityEngine.Object.Destroy(state.gameObject);
     }
@@ -52,25 +60,42 @@ public sealed class ProbeTests
             writer.WriteLine(command);
             var reply = reader.ReadLineAsync();
             // The reply comes only once a frame has run the command.
-            while (!reply.Wait(1)) host.Frames();
+            Assert.False(reply.Wait(20));
+            for (var deadline = DateTime.UtcNow.AddSeconds(10); !reply.Wait(1); host.Frames()) Assert.True(DateTime.UtcNow < deadline);
             return reply.Result;
         }
         Assert.Equal("SpawnFrameDefer=false", Send("Set SpawnFrameDefer false"));
         Assert.False(CrowdSwitches.SpawnFrameDefer);
         Assert.Equal("refused: IrfPhysicsHalfRate was off at start", Send("Set IrfPhysicsHalfRate true"));
         Assert.Equal("AvoidanceType=0", Send("Value AvoidanceType 0"));
+        Assert.Equal(0, CrowdSwitches.AvoidanceType);
         Assert.Equal("refused: unknown command Jump high", Send("Jump high"));
         Assert.StartsWith("refused: bad arguments", Send("Set SpawnFrameDefer"));
         Assert.StartsWith("refused: bad arguments", Send("Chase ten 15"));
         Assert.Equal("label=warm up", Send("Mark warm up"));
-        Assert.Equal("target_fps=-1;vsync=1;max_dt=0.333", Send("Limits"));
+        Application.targetFrameRate = 90;
+        Assert.Equal("target_fps=90;vsync=1;max_dt=0.333", Send("Limits"));
+        Application.targetFrameRate = -1;
         Assert.Equal("hud=unavailable", Send("HudMask"));
+        UI_Core.UIPassHUD = new GameObject().AddComponent<UI_Pass>();
+        UI_Core.UIPassHUD.Camera = new GameObject().AddComponent<Camera>();
+        UI_Core.UIPassHUD.Camera.cullingMask = 42;
+        Assert.Equal("hud_culling_mask=0x0000002a", Send("HudMask"));
         Assert.Equal("asked=1;foreground=0", Send("Background"));
         Assert.Equal("asked=1;foreground=1", Send("Foreground"));
+        var cores = JobsUtility.JobWorkerCount;
+        Assert.Equal("job-workers=2;original=" + cores, Send("Workers 2"));
+        Assert.Equal(2, JobsUtility.JobWorkerCount);
+        Assert.StartsWith("workers=2;original=" + cores + ";switches=" + CrowdSwitches.Describe() + ";probe=on;", Send("Read"));
+        Assert.Equal("job-workers=" + cores + ";original=" + cores, Send("Workers 0"));
+        new GameObject().AddComponent<Rigidbody>();
+        Assert.Contains(";bodies=1;bodies_awake=1;kinematic=0;kinematic_awake=0;", Send("Physics"));
+        new GameObject().AddComponent<LocalPlayerAgent>();
+        Assert.Equal("chase=started;expected=10;radius_m=15", Send("Chase 10 15"));
+        Assert.Matches(@"^waiting;seconds=[\d.]+;near=0;alive=0;not_arrived=0;farthest_m=0\.0$", Send("ChaseState"));
         Assert.Equal("capture=idle;labels=0", Send("CaptureState"));
-        Assert.Contains(";probe=on;", Send("Read"));
-        foreach (var command in new[] { "Workers 2", "Physics", "Chase 10 15", "ChaseState", "Capture 1", "Finish" })
-            Assert.DoesNotContain("unknown command", Send(command));
+        Assert.StartsWith("capture=started;frames=1;labels=", Send("Capture 1"));
+        Assert.StartsWith("finished=1;samples=", Send("Finish"));
         var session = Directory.GetFiles(Path.Combine(host.Game, "BepInEx", "PerformanceLogs"), "*.log").Single();
         Assert.Contains("type=perf_probe_switch\toption=SpawnFrameDefer\tvalue=false", Records(session, "perf_probe_switch"));
         Assert.Single(Records(session, "perf_probe_mark"), line => line.Contains("\tlabel=warm up\t"));

@@ -6,6 +6,7 @@ using ForgePerformance.LoadShedding;
 using System.Runtime.InteropServices;
 using HarmonyLib;
 using Il2CppInterop.Common;
+using Il2CppInterop.Runtime;
 using UnityEngine;
 using Xunit;
 
@@ -57,7 +58,7 @@ public sealed class StartTests
     [Fact]
     public void LoadSheddingBeginsInABuiltLevelRestoresAtItsEndOnQuitAndUnload()
     {
-        using (var host = new TestHost("SummaryLog = true"))
+        using (var host = new TestHost("SummaryLog = true\nClientHiddenSyncThrottle = true"))
         {
             Assert.DoesNotContain("install-failed", host.Log);
             host.EnterLevel();
@@ -72,14 +73,24 @@ public sealed class StartTests
             host.EnterLevel();
             host.Frames(5);
             Assert.Contains("EvtaNix.ForgePerformance.LoadShedding", Harmony.GetAllPatchedMethods().SelectMany(method => Harmony.GetPatchInfo(method).Owners));
-            host.Unload();
+            host.Plugin.Unload();
             Assert.True(QualitySettings.softParticles);
             // Lib.Harmony keeps an unpatched method listed with no owner left.
-            Assert.Empty(Harmony.GetAllPatchedMethods().SelectMany(method => Harmony.GetPatchInfo(method).Owners));
-            // Unloaded, the plug-in no longer follows the game's states.
+            Assert.DoesNotContain(Harmony.GetAllPatchedMethods().SelectMany(method => Harmony.GetPatchInfo(method).Owners), owner => owner.StartsWith("EvtaNix"));
+            // Unloaded while GTFO-API stays, the plug-in no longer follows the game's states.
             var states = host.Lines("performance_state").Length;
             host.LeaveLevel();
             Assert.Equal(states, host.Lines("performance_state").Length);
+        }
+        // A moved native field refuses load shedding before any hook goes in.
+        using (var moved = new TestHost("", true, typeof(GTFO.API.APIPlugin)))
+        {
+            var didHide = IL2CPP.GetIl2CppField(IL2CPP.GetIl2CppClass("Modules-ASM.dll", "", "ES_DeadBase"), "m_didHide");
+            Marshal.WriteInt32(didHide, 24, 80);
+            try { moved.Loader.Execute(typeof(Plugin)); }
+            finally { Marshal.WriteInt32(didHide, 24, 72); }
+            Assert.Contains("load shedding is off: System.InvalidOperationException: Load shedding native layout mismatch: m_didHide", moved.Log);
+            Assert.DoesNotContain(Harmony.GetAllPatchedMethods(), method => Harmony.GetPatchInfo(method).Owners.Contains("EvtaNix.ForgePerformance.LoadShedding"));
         }
         // Started inside a built level, the level begins at once.
         using var quit = new TestHost("", true, typeof(GTFO.API.APIPlugin));
@@ -104,10 +115,10 @@ public sealed class StartTests
         var outside = Marshal.AllocHGlobal(64);
         Marshal.WriteIntPtr(infos[0], bodies[0] + 17);
         Marshal.WriteIntPtr(infos[1], outside);
-        var first = Marshal.ReadByte(bodies[2]);
-        Marshal.WriteByte(bodies[2], 0x90);
+        var code = Marshal.ReadByte(bodies[2], 10);
+        Marshal.WriteByte(bodies[2], 10, (byte)~code);
         try { host.Loader.Execute(typeof(Plugin)); }
-        finally { Marshal.WriteIntPtr(infos[0], bodies[0]); Marshal.WriteIntPtr(infos[1], bodies[1]); Marshal.WriteByte(bodies[2], first); }
+        finally { Marshal.WriteIntPtr(infos[0], bodies[0]); Marshal.WriteIntPtr(infos[1], bodies[1]); Marshal.WriteByte(bodies[2], 10, code); Marshal.FreeHGlobal(outside); }
         var lines = host.Lines("perf_native_hook");
         Assert.Equal(3, lines.Length);
         foreach (var reason in new[] { "unsupported-native-prologue:Return@1", "entry-outside-game-code", "entry-patched-outside-harmony" })
@@ -117,11 +128,12 @@ public sealed class StartTests
         foreach (var hook in plan.Hooks)
             Assert.Equal(!refused.Contains(hook), Harmony.GetPatchInfo(EntryAdmission.Target(SheddingHooks.PatchType(hook)))?.Owners.Contains("EvtaNix.ForgePerformance.LoadShedding") == true);
         // A detour that writes past the six-byte window is taken out again.
-        var errors = new List<string>();
+        var (errors, wide, patch) = (new List<string>(), new Harmony("wide"), SheddingHooks.PatchType(refused[2]));
         var original = Marshal.ReadInt64(bodies[2]);
-        Assert.False(EntryAdmission.Patch(EntryAdmission.Target(SheddingHooks.PatchType(refused[2])), "wide", new Harmony("wide"), () => Marshal.WriteInt64(bodies[2], -1), errors.Add));
+        Assert.False(EntryAdmission.Patch(EntryAdmission.Target(patch), "wide", wide, () => { wide.CreateClassProcessor(patch).Patch(); Marshal.WriteInt64(bodies[2], -1); }, errors.Add));
         Marshal.WriteInt64(bodies[2], original);
         Assert.EndsWith("\ttarget=wide\treason=detour changed 8 bytes", Assert.Single(errors));
+        Assert.DoesNotContain("wide", Harmony.GetPatchInfo(EntryAdmission.Target(patch))?.Owners ?? []);
     }
 
     [Theory]
