@@ -11,8 +11,6 @@ public sealed partial class IL2CPPChainloader
     private static readonly ManualLogSource Log = new("BepInEx");
     private List<Type> _pending;
 
-    public static IL2CPPChainloader Instance { get; private set; }
-
     /// <summary>Loaded plug-ins by GUID, in load order.</summary>
     public Dictionary<string, BasePlugin> Plugins { get; } = new();
 
@@ -29,7 +27,7 @@ public sealed partial class IL2CPPChainloader
         Paths.SetRoot(gameFolder);
         ManualLogSource.OutputPath = Path.Combine(Paths.BepInExRootPath, "LogOutput.log");
         Il2CppRuntime.Start(Paths.GameRootPath);
-        return Instance = new IL2CPPChainloader();
+        return new IL2CPPChainloader();
     }
 
     public void Execute(params Type[] pluginTypes)

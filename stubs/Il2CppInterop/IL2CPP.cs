@@ -108,10 +108,8 @@ namespace Il2CppInterop.Runtime
 
 namespace Il2CppInterop.Runtime.Injection
 {
-    public static class ClassInjector
-    {
-        public static void RegisterTypeInIl2Cpp<T>() where T : class => Il2CppRuntime.Class(typeof(T));
-    }
+    // The plug-in imports the namespace and calls nothing in it.
+    public static class ClassInjector { }
 }
 
 namespace Il2CppInterop.Runtime.Attributes

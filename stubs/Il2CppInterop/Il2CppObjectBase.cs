@@ -25,9 +25,6 @@ public class Il2CppObjectBase
 
     public T TryCast<T>() where T : Il2CppObjectBase => Il2CppRuntime.TryCast<T>(Pointer);
 
-    public T Cast<T>() where T : Il2CppObjectBase =>
-        TryCast<T>() ?? throw new InvalidCastException($"{GetType().Name} is not {typeof(T).Name}");
-
     /// <summary>Managed state of this object, shared by every wrapper of the same pointer.</summary>
     protected T Get<T>(T fallback = default, [CallerMemberName] string name = "") =>
         Il2CppRuntime.State(Pointer).TryGetValue(name, out var value) ? (T)value : fallback;

@@ -40,8 +40,5 @@ public static class Clock
 namespace Assets.Scripts.Utils
 {
     /// <summary>Helpers the game keeps beside its scripts; the plug-in imports the namespace.</summary>
-    public static class TimeUtils
-    {
-        public static float Since(float time) => UnityEngine.Time.time - time;
-    }
+    public static class TimeUtils { }
 }

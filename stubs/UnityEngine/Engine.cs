@@ -14,7 +14,6 @@ public sealed partial class Time : Il2CppSystem.Object
 
     public static float time { get; private set; }
     public static float deltaTime { get; private set; }
-    public static float unscaledDeltaTime { get; private set; }
     public static int frameCount { get; private set; }
     public static float fixedDeltaTime { get; set; } = 0.02f;
     public static float maximumDeltaTime { get; set; } = 1f / 3f;
@@ -23,7 +22,6 @@ public sealed partial class Time : Il2CppSystem.Object
     internal static void Advance(float delta)
     {
         frameCount++;
-        unscaledDeltaTime = delta;
         deltaTime = Math.Min(delta, maximumDeltaTime);
         time += deltaTime;
     }
@@ -69,8 +67,6 @@ public sealed partial class Debug : Il2CppSystem.Object
     public Debug(IntPtr pointer) : base(pointer) { }
 
     public Debug() { }
-
-    public static void Log(Il2CppSystem.Object message) => Write(LogType.Log, message);
 
     public static void LogError(Il2CppSystem.Object message) => Write(LogType.Error, message);
 

@@ -41,7 +41,6 @@ public partial class Renderer : Component
     public ShadowCastingMode shadowCastingMode { get => Get(ShadowCastingMode.On); set => Set(value); }
     public bool forceRenderingOff { get => Get(false); set => Set(value); }
     public Material sharedMaterial { get => Get<Material>(); set => Set(value); }
-    public Bounds bounds { get => Get<Bounds>(); set => Set(value); }
 }
 
 public partial class MeshRenderer : Renderer
@@ -83,8 +82,6 @@ public partial class Shader : Object
 
     public Shader() { }
 
-    public static Shader Find(string name) => Found<Shader>().FirstOrDefault(shader => shader.name == name);
-
     public bool isSupported { get => Get(true); set => Set(value); }
     public int passCount { get => Get(1); set => Set(value); }
     public int renderQueue { get => Get(2000); set => Set(value); }
@@ -121,7 +118,6 @@ public partial class Texture : Object
 
     public float mipMapBias { get => Get(0f); set => Set(value); }
     public int width { get => Get(0); set => Set(value); }
-    public int height { get => Get(0); set => Set(value); }
 }
 
 public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
@@ -134,11 +130,9 @@ public partial class Texture2D : Texture
 
     public Texture2D(int width, int height, TextureFormat textureFormat = TextureFormat.RGBA32, bool mipChain = true)
     {
-        (this.width, this.height, format) = (width, height, textureFormat);
+        this.width = width;
         Set(new Color[width * height], "<pixels>");
     }
-
-    public TextureFormat format { get => Get(TextureFormat.RGBA32); private set => Set(value); }
 
     /// <summary>The import setting: whether the texture streams its mipmaps.</summary>
     public bool streamingMipmaps { get => Get(false); set => Set(value); }
@@ -161,7 +155,7 @@ public partial class RenderTexture : Texture
 
     public RenderTexture() { }
 
-    public RenderTexture(int width, int height, int depth) => (this.width, this.height) = (width, height);
+    public RenderTexture(int width, int height, int depth) => this.width = width;
 }
 
 public partial class TextAsset : Object

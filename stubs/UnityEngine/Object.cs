@@ -213,8 +213,6 @@ public partial class Transform : Component
 
     public Quaternion rotation { get => Get(Quaternion.identity); set => Set(value); }
 
-    public Vector3 forward => rotation * new Vector3(0, 0, 1);
-
     public Transform parent { get => Get<Transform>(); set => SetParent(value); }
 
     public void SetParent(Transform parent, bool worldPositionStays = true)

@@ -95,9 +95,6 @@ public partial struct Bounds
 
     public Vector3 center { get => m_Center; set => m_Center = value; }
 
-    public Vector3 extents { get => m_Extents; set => m_Extents = value; }
-
-    public Vector3 size => m_Extents * 2f;
 }
 
 public partial struct Color

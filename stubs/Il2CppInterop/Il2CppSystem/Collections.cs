@@ -49,8 +49,6 @@ public partial class List<T> : Object, IEnumerable<T>
         return -1;
     }
 
-    public bool Contains(T item) => IndexOf(item) >= 0;
-
     public bool Remove(T item)
     {
         var index = IndexOf(item);
@@ -140,8 +138,6 @@ public partial class LinkedList<T> : Object, IEnumerable<T>
     public int Count => count;
 
     public LinkedListNode<T> First => head;
-
-    public LinkedListNode<T> Last => head?.prev;
 
     /// <summary>The nodes form a ring through head, as in the real LinkedList; Next stops at the end.</summary>
     public LinkedListNode<T> AddLast(T value)
