@@ -268,6 +268,9 @@ public sealed class ExtraTests
         FX_Manager.s_effectPointLights.Add(light);
         var flyer = Game.New<Enemies.EnemyAgent>();
         var bulbs = flyer.gameObject.AddComponent<FlyerAnimationController>().m_fleshBulbs = new FleshBulbs { m_material = new Material() };
+        // A second flyer's controller sits on a child object, found while the agent is destroyed.
+        var child = Game.New<Enemies.EnemyAgent>();
+        var childBulbs = Game.New<FlyerAnimationController>(child).m_fleshBulbs = new FleshBulbs { m_material = new Material() };
         var terminal = Game.New<LG_ComputerTerminal>();
         terminal.m_onBuildDone = Il2CppInterop.Runtime.DelegateSupport.ConvertDelegate<Il2CppSystem.Action>(() => { });
         var intel = Game.New<PUI_WardenIntel>();
@@ -280,12 +283,13 @@ public sealed class ExtraTests
         menu.m_itemList.Add(Game.New<CM_Item>(menu));
         FX_Manager.ResetManager();
         Object.Destroy(flyer.gameObject);
+        Object.Destroy(child.gameObject);
         Object.Destroy(terminal.gameObject);
         menu.ResetHeaders();
         host.LeaveLevel();
-        Assert.True(empty == null && text != null && light == null && bulbs.m_material == null);
+        Assert.True(empty == null && text != null && light == null && bulbs.m_material == null && childBulbs.m_material == null);
         Assert.Equal((null, 0, 0), (terminal.m_onBuildDone, intel.m_subObjectiveMessageQueue.Count, menu.m_itemList.Count));
-        Assert.Contains("\ttext_assets=1\teffect_lights=1\tinstanced_render=0\tflyer_materials=1\tterminal_callbacks=1\thint_messages=2\tmenu_headers=1", host.Item("leak-cleanup"));
+        Assert.Contains("\ttext_assets=1\teffect_lights=1\tinstanced_render=0\tflyer_materials=2\tterminal_callbacks=1\thint_messages=2\tmenu_headers=1", host.Item("leak-cleanup"));
         var feature = Game.New<InstancedRenderFeature>(Game.New<LG_Geomorph>());
         var compute = new ComputeShader();
         feature.m_renderer = new InstancedRenderFeatureRenderer { m_compute = compute };

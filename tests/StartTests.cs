@@ -18,7 +18,7 @@ public sealed class StartTests
     public void ConfigurationBindsDefaultsClampsAndLogsEachSetting()
     {
         using (var quiet = new TestHost(gate: false)) Assert.Empty(quiet.Lines("performance_setting"));
-        using var host = new TestHost("SummaryLog = true\nRagdollLimit = 40\nShadowDistanceFactor = 0.1", gate: false);
+        using var host = new TestHost("SummaryLog = true\nRagdollLimit = 40\nShadowDistanceFactor = 0.1\nShellLimit = many", gate: false);
         var config = File.ReadAllText(host.ConfigPath);
         Assert.Contains("# Setting type: Int32\n# Default value: 4\n# Acceptable value range: From 1 to 12\nRagdollLimit = 12\n", config);
         Assert.Contains("# Default value: true\nCorpseShadows = true\n", config);
@@ -27,6 +27,9 @@ public sealed class StartTests
         Assert.Equal(keys - 1, settings.Length);
         Assert.Contains(settings, line => line.EndsWith("key=RagdollLimit\tvalue=12"));
         Assert.Contains(settings, line => line.EndsWith("key=ShadowDistanceFactor\tvalue=0.3"));
+        // An unreadable value keeps its default, as BepInEx does, and the plug-in still loads.
+        Assert.Contains(settings, line => line.EndsWith("key=ShellLimit\tvalue=6"));
+        Assert.Contains("type=config_unreadable\tsection=Performance\tkey=ShellLimit\tvalue=many", host.Log);
         // The stand-in image is not the game's build: load shedding and wind refuse to start.
         Assert.Contains("load shedding is off: System.InvalidOperationException: Load shedding refuses an unverified game assembly", host.Log);
         Assert.Contains("wind protection is off: System.InvalidOperationException: WindVolume refuses an unverified game assembly", host.Log);

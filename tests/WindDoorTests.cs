@@ -65,17 +65,24 @@ public sealed class WindDoorTests
         var game = WindVolumeAffector.instances;
         using var host = new TestHost("WindCapacityProtection = false\nWindNearest = true\nWindLimit = 4");
         host.EnterLevel();
-        string[] Chosen()
+        // Ten updates are enough for a full pass of 70 at RefreshBudget candidates each.
+        string[] Chosen(int updates = 10)
         {
-            // Enough updates for a full pass of 70 at RefreshBudget candidates each.
-            for (var update = 0; update < 10; update++) camera.UpdateVolume();
+            for (var update = 0; update < updates; update++) camera.UpdateVolume();
             Assert.Equal(game.Pointer, WindVolumeAffector.instances.Pointer);
             return camera.m_affectors.Take(camera.m_affectorCount).Select(a => a.name).Order().ToArray();
         }
         Assert.Equal(new[] { "affector0", "affector1", "affector2", "affector3" }, Chosen());
         camera.transform.position = new Vector3(50.3f, 0, 0);
         Assert.Equal(new[] { "affector49", "affector50", "affector51", "affector52" }, Chosen());
-        Destroy(camera, affectors);
+        // Effects switching off or on rebuild the selection on the very next update.
+        foreach (var off in affectors[50..52]) { off.enabled = false; off.OnDisable(); }
+        Assert.Equal(new[] { "affector48", "affector49", "affector52", "affector53" }, Chosen(1));
+        var beside = new GameObject("beside").AddComponent<WindVolumeAffector>();
+        beside.transform.position = new Vector3(50.3f, 0, 0);
+        beside.OnEnable();
+        Assert.Equal(new[] { "affector48", "affector49", "affector52", "beside" }, Chosen(1));
+        Destroy(camera, [.. affectors, beside]);
     }
 
     [Fact]

@@ -52,7 +52,10 @@ internal sealed class WindCapacityGuard
             // The same pointer with a different instance id means the address now holds a new
             // object, so the slot is rebuilt.
             if (_entries[index].Id != affector.GetInstanceID())
+            {
                 _entries[index] = CreateEntry(affector);
+                ++_snapshotVersion;
+            }
             return;
         }
         // When the array is full the affector is left out. The set count then differs from _count,
@@ -60,6 +63,8 @@ internal sealed class WindCapacityGuard
         if (_count == _entries.Length) return;
         _indices.Add(affector.Pointer, _count);
         _entries[_count++] = CreateEntry(affector);
+        // A changed population starts a full pass at the next update.
+        ++_snapshotVersion;
     }
 
     internal void Unregister(WindVolumeAffector affector)
@@ -76,6 +81,7 @@ internal sealed class WindCapacityGuard
             _indices[_entries[index].Affector.Pointer] = index;
         }
         _entries[last] = default;
+        ++_snapshotVersion;
     }
 
     /// <summary>

@@ -2,6 +2,7 @@
 // format, entries whose values an AcceptableValueRange clamps, and their definitions.
 using System.Globalization;
 using System.Text;
+using BepInEx.Logging;
 
 namespace BepInEx.Configuration;
 
@@ -84,6 +85,7 @@ public partial class ConfigFile
     // Values the file holds for keys nothing has bound yet; written back unchanged, as BepInEx does.
     private readonly Dictionary<ConfigDefinition, string> _orphans = new();
     private readonly BepInPlugin _owner;
+    private static readonly ManualLogSource Log = new("BepInEx");
 
     public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata = null)
     {
@@ -113,8 +115,13 @@ public partial class ConfigFile
         var definition = new ConfigDefinition(section, key);
         if (_entries.Find(entry => entry.Definition == definition) is { } known) return (ConfigEntry<T>)known;
         var created = new ConfigEntry<T>(definition, defaultValue, configDescription);
+        // A value that can't be read keeps the default, with a warning, as BepInEx does.
         if (_orphans.Remove(definition, out var text))
-            created.BoxedValue = typeof(T).IsEnum ? Enum.Parse(typeof(T), text, true) : Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture);
+            try { created.BoxedValue = typeof(T).IsEnum ? Enum.Parse(typeof(T), text, true) : Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture); }
+            catch (Exception error)
+            {
+                Log.Log(LogLevel.Warning, "type=config_unreadable\tsection=" + section + "\tkey=" + key + "\tvalue=" + text + "\treason=" + error.Message);
+            }
         _entries.Add(created);
         Save();
         return created;

@@ -5,6 +5,7 @@ namespace BepInEx.Logging;
 public enum LogLevel
 {
     Error = 2,
+    Warning = 4,
     Info = 16,
 }
 

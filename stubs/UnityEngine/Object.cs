@@ -193,8 +193,9 @@ public sealed partial class GameObject : Object
     internal override void DestroyNow()
     {
         var t = transform;
-        foreach (var child in t.Children.ToArray()) child.gameObject.DestroyNow();
+        // As in Unity, the object's own components get OnDestroy while its children are still attached.
         foreach (var component in Components.ToArray()) component.DestroyNow();
+        foreach (var child in t.Children.ToArray()) child.gameObject.DestroyNow();
         t.SetParent(null);
         t.Destroyed = true;
         base.DestroyNow();
