@@ -290,12 +290,15 @@ public sealed class ExtraTests
         Assert.True(empty == null && text != null && light == null && bulbs.m_material == null && childBulbs.m_material == null);
         Assert.Equal((null, 0, 0), (terminal.m_onBuildDone, intel.m_subObjectiveMessageQueue.Count, menu.m_itemList.Count));
         Assert.Contains("\ttext_assets=1\teffect_lights=1\tinstanced_render=0\tflyer_materials=2\tterminal_callbacks=1\thint_messages=2\tmenu_headers=1", host.Item("leak-cleanup"));
-        var feature = Game.New<InstancedRenderFeature>(Game.New<LG_Geomorph>());
-        var compute = new ComputeShader();
+        // A detached feature's buffers are released; one still under its geomorph is left alone.
+        var (feature, parented) = (Game.New<InstancedRenderFeature>(), Game.New<InstancedRenderFeature>(Game.New<LG_Geomorph>()));
+        var (compute, kept) = (new ComputeShader(), new ComputeShader());
         feature.m_renderer = new InstancedRenderFeatureRenderer { m_compute = compute };
+        parented.m_renderer = new InstancedRenderFeatureRenderer { m_compute = kept };
         Object.Destroy(feature.gameObject);
+        Object.Destroy(parented.transform.parent.gameObject);
         GS_AfterLevel.CleanupAfterExpedition();
-        Assert.True(compute == null);
+        Assert.True(compute == null && kept != null);
         Assert.Contains("\tinstanced_render=1\t", host.Item("leak-cleanup"));
     }
 

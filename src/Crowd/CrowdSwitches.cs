@@ -66,6 +66,7 @@ internal static class CrowdSwitches
         Add("AvoidanceQuality=" + AvoidanceType, AvoidanceQuality);
         Add("PathfindingIterations=" + PathfindingIterationsPerFrame, PathfindingIterations);
         Add("IrfPhysicsHalfRate", IrfCulling.PhysicsHalfRate);
+        Add("IrfOffscreenSkip", IrfCulling.OffscreenSkip);
         Add("ShadowProxyHold", ShadowProxyHold.Enabled);
         Add("VoiceFrameSkipFilter", VoiceRestartGuard.FrameSkipFilter);
         Add("TentacleLimitErrorFold", TentacleErrorFold.Enabled);

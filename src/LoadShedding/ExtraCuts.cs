@@ -652,7 +652,7 @@ internal sealed class ExtraCuts
         Guard("leak-cleanup", () =>
         {
             // Skips while the owner is active and when the feature still has a parent.
-            if (_owner.Active || feature.transform.parent == null) return;
+            if (_owner.Active || feature.transform.parent != null) return;
             InstancedRenderFeatureRenderer? renderer = feature.m_renderer;
             if (renderer is not null && renderer.m_compute != null)
             {
