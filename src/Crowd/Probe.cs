@@ -14,7 +14,7 @@ internal static partial class Probe
     /// <summary>
     /// Every per-point array is sized by this, and ProbePoint values index them directly.
     /// </summary>
-    static readonly int Points = 50;
+    static readonly int Points = (int)ProbePoint.Count;
     static readonly long[] Ticks = new long[Points];
     static readonly long[] Calls = new long[Points];
     static readonly long[] Max = new long[Points];

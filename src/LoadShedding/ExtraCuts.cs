@@ -260,7 +260,7 @@ internal sealed class ExtraCuts
             if (body != null && ExtraPolicy.DebrisShouldWait(
                     !body.IsSleeping(), body.velocity.sqrMagnitude, attempts))
             {
-                if (!_debrisQueue.Enqueue(entry, now + 1f, attempts + 1)) _debrisDropped++;
+                if (!_debrisQueue.Enqueue(entry, now + ExtraPolicy.DebrisRetryDelay, attempts + 1)) _debrisDropped++;
                 processed++;
                 continue;
             }
@@ -369,7 +369,7 @@ internal sealed class ExtraCuts
                     _shadow.Changed ? 1 : 0, _shadow.Changed ? 1 : 0,
                     "original=" + F(_shadow.Original) + "\tfactor="
                     + F(_settings.ShadowDistanceFactor) + "\twritten="
-                    + F(_shadow.Written) + "\tfloor_m=" + F(20f));
+                    + F(_shadow.Written) + "\tfloor_m=" + F(ExtraPolicy.ShadowDistanceFloor));
             if (_settings.SoftParticlesOff)
                 _owner.LogItem("soft-particles-off", _soft.Captured ? 1 : 0,
                     _soft.Changed ? 1 : 0, _soft.Changed ? 1 : 0,
@@ -382,7 +382,7 @@ internal sealed class ExtraCuts
             if (_settings.DebrisFreeze)
                 _owner.LogItem("debris-freeze", _debrisSeen, _debrisFrozen, _debrisRestored,
                     "queue_full_dropped=" + _debrisDropped
-                    + "\tstill_moving_retries_max=" + 3);
+                    + "\tstill_moving_retries_max=" + ExtraPolicy.DebrisMaximumRetries);
             if (_settings.LowQualitySpitter)
                 _owner.LogItem("low-quality-spitter", _spitterSeen, _spitterChanged,
                     _spitterRestored, "decals_removed=" + _spitterDecals);
@@ -423,9 +423,9 @@ internal sealed class ExtraCuts
             }
             if (_settings.ShadowProxyHold)
             {
-                var (proxySeen, proxyChanged, proxyFlips) = ShadowProxyHold.Take();
-                _owner.LogItem("shadow-proxy-hold", proxySeen, proxyChanged,
-                    0, "flips_avoided=" + proxyFlips
+                var (proxyCalls, proxyRenewed, proxyFlipsAvoided) = ShadowProxyHold.Take();
+                _owner.LogItem("shadow-proxy-hold", proxyCalls, proxyRenewed,
+                    0, "flips_avoided=" + proxyFlipsAvoided
                     + "\tby=shadow_enabled_time_renewal");
             }
             if (_settings.VoiceRestartGuard || _settings.VoiceFrameSkipFilter)
@@ -503,7 +503,7 @@ internal sealed class ExtraCuts
         try
         {
             if (!_decays.TryGetValue(key, out DecayHook? hook) || hook.Decay == null) return;
-            if (!_decayQueue.Enqueue(hook.Decay, Time.time + 5f, hook.Generation))
+            if (!_decayQueue.Enqueue(hook.Decay, Time.time + ExtraPolicy.DecayClearDelay, hook.Generation))
                 _decayDropped++;
         }
         catch (Exception ex) { Failed("decay-cleanup", ex); }
@@ -528,7 +528,8 @@ internal sealed class ExtraCuts
                     Unfreeze(go, old);
                 // A random life of 3 to 5 seconds spreads the freezes across ticks. For example,
                 // NextDouble 0.5 gives 4 seconds.
-                float life = 3f + (float)(_debrisRandom.NextDouble() * 2d);
+                float life = ExtraPolicy.DebrisFreezeMinimum + (float)(_debrisRandom.NextDouble()
+                    * (ExtraPolicy.DebrisFreezeMaximum - ExtraPolicy.DebrisFreezeMinimum));
                 if (_debrisQueue.Enqueue(entry, now + life, 0))
                     _debrisSeen++;
                 else

@@ -159,9 +159,9 @@ internal static class IrfCulling
         {
             // One buffer is reused for every call, which avoids an IL2CPP array allocation per
             // frame.
-            _planeBuffer ??= new Il2CppStructArray<UnityEngine.Plane>(6);
+            _planeBuffer ??= new Il2CppStructArray<UnityEngine.Plane>(IrfSkipPolicy.PlaneCount);
             UnityEngine.GeometryUtility.CalculateFrustumPlanes(camera, _planeBuffer);
-            for (var i = 0; i < 6; ++i)
+            for (var i = 0; i < IrfSkipPolicy.PlaneCount; ++i)
             {
                 var plane = _planeBuffer[i];
                 var normal = plane.normal;

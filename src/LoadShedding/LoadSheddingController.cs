@@ -448,7 +448,8 @@ internal sealed class LoadSheddingController
         }
         // Queued setup work gets a smaller per-tick budget while InLevel than during the other
         // built states.
-        Work.Run(GameStateManager.CurrentStateName == eGameStateName.InLevel ? 2 : 12);
+        Work.Run(GameStateManager.CurrentStateName == eGameStateName.InLevel
+            ? LevelWork.LevelSliceMilliseconds : LevelWork.ElevatorSliceMilliseconds);
         if (Settings.FastCorpseHide && !IsRefused(SheddingCut.CorpseTimer)) Corpses.Tick(now);
         if (Settings.CombatDecals) Decorations.TickDecals(now);
         if (Settings.DecayCleanup || Settings.DebrisFreeze || Settings.DroppedMagazineCleanup) Extras.Tick(now);
@@ -606,8 +607,8 @@ internal sealed class LoadSheddingController
                     "requested_visible_s=" + Settings.CorpseLifetime.ToString("R", CultureInfo.InvariantCulture) +
                     "\tvisible_fade=none\tnative_decay=unchanged\t" +
                     "renderer_changes=" + Corpses.RendererChanges +
-                    "\tmaximum_checks_per_frame=64" +
-                    "\tmaximum_renderer_visits_per_frame=128" +
+                    "\tmaximum_checks_per_frame=" + LocalCorpseVisuals.CheckBudget +
+                    "\tmaximum_renderer_visits_per_frame=" + LocalCorpseVisuals.RendererBudget +
                     "\tchecks=" + Corpses.Checks +
                     "\tmaximum_hide_lateness_s=" + Corpses.MaximumHideLateness.ToString("R", CultureInfo.InvariantCulture));
             if (Settings.RagdollCap)

@@ -93,7 +93,7 @@ internal static class SheddingConfiguration
         // switching AvoidanceQuality on without changing it keeps the game's avoidance quality.
         // The Budget strings are logged even when UpdateBudgets is off, because every entry is
         // bound regardless of its switch.
-        var settings = new SheddingSettings
+        return new SheddingSettings
         {
             SummaryLog = summaryLog,
             CorpseShadows = Bool("CorpseShadows", true,
@@ -104,13 +104,13 @@ internal static class SheddingConfiguration
                 "Maximum seconds a corpse remains visible after its native decay timer starts. Does not change native despawn. The hidden corpse also stops colliding."),
             RagdollCap = Bool("RagdollCap", true,
                 "Limit simultaneously moving enemy ragdolls. Older ragdolls stop moving when the limit is reached."),
-            RagdollLimit = Int("RagdollLimit", 4, 1, 12,
+            RagdollLimit = Int("RagdollLimit", 4, 1, SheddingPolicy.RagdollLimit,
                 "Maximum number of enemy ragdolls allowed to move at once."),
             WindCapacityProtection = Bool("WindCapacityProtection", true,
                 "Temporarily limit overlapping wind effects to the game's fixed capacity of 64 and restore them after rendering. Off returns to vanilla behaviour: more than 64 overlapping wind effects can make the game throw errors. WindNearest is a separate option."),
             WindNearest = Bool("WindNearest", true,
                 "Keep wind motion on nearby decoration when many wind effects overlap. Distant plants may stop swaying in crowded scenes. Off removes this reduction; the separate WindCapacityProtection option controls overflow protection."),
-            WindLimit = Int("WindLimit", 1, 1, 64,
+            WindLimit = Int("WindLimit", 1, 1, SheddingPolicy.WindCapacity,
                 "Maximum number of nearby wind effects to keep. Moving selections refresh in batches of 16 candidates per update, so after you move, the nearest wind effects are found again over a few frames; population changes rebuild once."),
             GardenShadows = Bool("GardenShadows", true,
                 "Skip costly extra plant and prop shadows in Garden areas. Geometry remains visible with fewer ambient shadows."),
@@ -247,7 +247,5 @@ internal static class SheddingConfiguration
             ProbeSeconds = Float("ProbeSeconds", 1F, 0.25F, 10F,
                 "Seconds per probe line."),
         };
-
-        return settings;
     }
 }

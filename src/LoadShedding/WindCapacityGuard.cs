@@ -20,10 +20,10 @@ internal sealed class WindCapacityGuard
     private readonly System.Collections.Generic.Dictionary<nint, CameraEntry> _cameras = [];
     private readonly Scope[] _scopes = [new(), new(), new(), new()];
     private HashSet<WindVolumeAffector>? _registry, _currentRegistry;
-    private Il2CppReferenceArray<WindVolumeAffector> _snapshot = new(4096);
-    private Entry[] _entries = new Entry[4096];
-    private readonly System.Collections.Generic.Dictionary<nint, int> _indices = new(4096);
-    private readonly System.Collections.Generic.Dictionary<nint, Transform> _transforms = new(4096);
+    private Il2CppReferenceArray<WindVolumeAffector> _snapshot = new(SheddingPolicy.InitialAffectorCapacity);
+    private Entry[] _entries = new Entry[SheddingPolicy.InitialAffectorCapacity];
+    private readonly System.Collections.Generic.Dictionary<nint, int> _indices = new(SheddingPolicy.InitialAffectorCapacity);
+    private readonly System.Collections.Generic.Dictionary<nint, Transform> _transforms = new(SheddingPolicy.InitialAffectorCapacity);
     private int _count, _snapshotVersion;
 
     internal long Calls, SnapshotCopies, DistanceReads, SelectionWrites;
@@ -33,10 +33,10 @@ internal sealed class WindCapacityGuard
     internal WindCapacityGuard(SheddingSettings settings)
     {
         // Without nearest selection the limit is the native capacity of 64, so every slot is kept.
-        _limit = settings.WindNearest ? settings.WindLimit : 64;
+        _limit = settings.WindNearest ? settings.WindLimit : SheddingPolicy.WindCapacity;
         // The candidate, distance and selection arrays hold 64, so a larger limit would overrun
         // them.
-        if (_limit is < 1 or > 64) throw new ArgumentOutOfRangeException(nameof(settings));
+        if (_limit is < 1 or > SheddingPolicy.WindCapacity) throw new ArgumentOutOfRangeException(nameof(settings));
     }
 
     internal void Register(WindVolumeAffector affector)
@@ -318,8 +318,8 @@ internal sealed class WindCapacityGuard
     {
         internal HashSet<WindVolumeAffector>? Instances;
         internal readonly HashSet<WindVolumeAffector> Selection = new();
-        private readonly nint[] _selected = new nint[64];
-        private readonly Entry[] _valid = new Entry[64];
+        private readonly nint[] _selected = new nint[SheddingPolicy.WindCapacity];
+        private readonly Entry[] _valid = new Entry[SheddingPolicy.WindCapacity];
         private int _length;
 
         internal void Select(Entry[] entries, int count, WindCapacityGuard owner)
@@ -362,9 +362,9 @@ internal sealed class WindCapacityGuard
         private readonly UnityEngine.Camera _camera = camera;
         internal readonly Transform Transform = transform;
         internal UnityEngine.Camera NativeCamera => _camera;
-        internal readonly Entry[] Candidates = new Entry[64];
-        internal readonly Entry[] Selected = new Entry[64];
-        internal readonly float[] Distances = new float[64];
+        internal readonly Entry[] Candidates = new Entry[SheddingPolicy.WindCapacity];
+        internal readonly Entry[] Selected = new Entry[SheddingPolicy.WindCapacity];
+        internal readonly float[] Distances = new float[SheddingPolicy.WindCapacity];
         internal int Cursor, Length, Version = -1, SelectedCount;
         internal Vector3 Position;
         private readonly int _ownerId = owner.GetInstanceID();

@@ -24,7 +24,7 @@ internal sealed class WindCapacityProtection : IDisposable
         if (settings.WindCapacityProtection) _guard = new(settings with { WindNearest = false });
         // A trim to 64 alongside the capacity guard would select the same set, so it is only built
         // then if no capacity guard exists.
-        if (settings.WindNearest && (settings.WindLimit < 64 || _guard is null))
+        if (settings.WindNearest && (settings.WindLimit < SheddingPolicy.WindCapacity || _guard is null))
             _trim = new(settings);
     }
 
@@ -37,7 +37,7 @@ internal sealed class WindCapacityProtection : IDisposable
             "C6A5C3CD8CA5FE2A8C1A71A3D107663E8CBF01404820DBBDA2EA10C4BFD7BF55", out var fingerprintProblem) == IntPtr.Zero)
             throw new InvalidOperationException($"WindVolume refuses an unverified game assembly: {fingerprintProblem}");
         // The pointer reads assume 64-bit, and the fixed arrays assume 64 native slots.
-        if (IntPtr.Size != sizeof(ulong) || WindVolumeCamera.MAX_AFFECTOR_COUNT != 64)
+        if (IntPtr.Size != sizeof(ulong) || WindVolumeCamera.MAX_AFFECTOR_COUNT != SheddingPolicy.WindCapacity)
             throw new InvalidOperationException("The WindVolume fixed capacity does not match the checked version.");
         // Set before patching so patched calls find this instance at once.
         _current = this;
