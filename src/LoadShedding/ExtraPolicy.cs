@@ -15,7 +15,7 @@ internal static class ExtraPolicy
     internal const float DebrisRestSpeedSquared = 0.25f;
     // Smallest duration kept for a recycled timer, and the margin its delay keeps below the cap.
     // Above the 1/60 s frame tick.
-    internal const float MinimumRecycleDelay = 0.05f;
+    internal const float MinimumRecycleDuration = 0.05f;
 
     /// <summary>The adjusted shadow distance: unchanged when the factor is 1, when the light is within
     /// the floor, or when the original is not finite; otherwise the reduction toward
@@ -43,9 +43,9 @@ internal static class ExtraPolicy
         // Example: delay 2, duration 3, cap 1 gives a delay of min(2, 0.95) = 0.95 and a duration
         // of max(0.05, 0.05) = 0.05, which sum to exactly 1.
         if (delay + duration <= cap) { newDelay = delay; newDuration = duration; return; }
-        newDelay = Math.Min(delay, Math.Max(0f, cap - MinimumRecycleDelay));
+        newDelay = Math.Min(delay, Math.Max(0f, cap - MinimumRecycleDuration));
         // Keeps delay + duration within the cap.
-        newDuration = Math.Min(duration, Math.Max(MinimumRecycleDelay, cap - newDelay));
+        newDuration = Math.Min(duration, Math.Max(MinimumRecycleDuration, cap - newDelay));
     }
 
     /// <summary>Whether a scheduled freeze should wait: the body must still be awake and moving faster
