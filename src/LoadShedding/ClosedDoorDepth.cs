@@ -42,7 +42,7 @@ internal sealed class ClosedDoorDepth
     /// Doors tracked, passes limited, doors without sync, conflicting exits, released doors, graph
     /// nodes and portals, recomputes, portals closed in all, most closed in one pass, failures.
     /// </summary>
-    internal (long Summoned, long Current, long Unsynced, long Portals, long Broken, long Nodes, long NodePortals,
+    internal (long Doors, long PassesLimited, long Unsynced, long SharedExits, long Released, long Nodes, long NodePortals,
               long Recomputes, long PortalChanges, long Maximum, long Failures) Counts =>
         (_doors.Count, _framesLimited, _noSync, _shared, _released, _nodePointers.Length, _edgePointers.Length,
          _recomputes, _closesTotal, _maximumClosed, _failures);
@@ -56,7 +56,7 @@ internal sealed class ClosedDoorDepth
         var allNodes = AIGraph.AIG_CourseNode.s_allNodes;
         if(allNodes is null) return;
         // Each exit is handled once even when listed by more than one course node.
-        var portals = new HashSet<nint>();
+        var seenExits = new HashSet<nint>();
         var portalDoor = new Dictionary<nint, int>();
         var doorIndexByPointer = new Dictionary<nint, int>();
         var shared = new HashSet<nint>();
@@ -68,7 +68,7 @@ internal sealed class ClosedDoorDepth
             for(int j = 0; j < exits.Count; j++)
             {
                 var exit = exits[j];
-                if(exit is null || !portals.Add(exit.Pointer)) continue;
+                if(exit is null || !seenExits.Add(exit.Pointer)) continue;
                 var coreDoor = exit.m_door;
                 var visibilityPortal = exit.m_cullPortal;
                 if(coreDoor is null || visibilityPortal is null) continue;

@@ -59,7 +59,7 @@ internal sealed class DecorationShedding
         if (_settings.DecorationCulling)
             _owner.SetupCut(SheddingCut.DecorationCulling, () =>
             {
-                var reason = ShaderAsset();
+                var reason = ShaderAssetProblem();
                 _shaderVerified = reason.Length == 0;
                 if (!_shaderVerified) _owner.LogInspectionFailure(reason);
             });
@@ -104,7 +104,7 @@ internal sealed class DecorationShedding
     }
 
     /// <summary>The built-in shader asset that holds the non-occluding shader; "" when its SHA-256 is the supported one.</summary>
-    private static string ShaderAsset()
+    private static string ShaderAssetProblem()
     {
         var path = Path.Combine(BepInEx.Paths.GameRootPath, "GTFO_Data", "Resources", "unity_builtin_extra");
         if (!File.Exists(path)) return "shader_asset_missing";

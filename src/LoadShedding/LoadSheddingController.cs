@@ -81,7 +81,7 @@ internal sealed class LoadSheddingController
     private long _shellSuppressed;
     private long _gardenRestored;
     private long _ambientRestored;
-    private int _restoreFailures;
+    private int _restoreFailed;
     private long _gardenInstances;
     private long _gardenShadowCalls;
     private long _gardenScopesReleased;
@@ -369,11 +369,10 @@ internal sealed class LoadSheddingController
     }
     private void ApplyGarden()
     {
-        foreach (var geo in Object.FindObjectsOfType<LG_Geomorph>())
-            if (geo.m_assignedSubComplexFromZone == Expedition.SubComplex.Garden)
+        foreach (var garden in Object.FindObjectsOfType<LG_Geomorph>())
+            if (garden.m_assignedSubComplexFromZone == Expedition.SubComplex.Garden)
             {
-                _gardens.Add(geo.Pointer);
-                var garden = geo;
+                _gardens.Add(garden.Pointer);
                 // Each garden geomorph gets its own queued work item, and each runs under the
                 // garden cut so a failure refuses the cut.
                 Work.Add("garden", () => SetupCut(SheddingCut.Garden, () =>
@@ -618,11 +617,11 @@ internal sealed class LoadSheddingController
                 LogItem("ragdoll-node-refresh", _ragdollRefreshSeen, _ragdollRefreshed, 0,
                     "trigger=ragdoll_stopped\tfailures=" + _ragdollRefreshFailures);
             if (Settings.ClosedDoorDepthLimit)
-                LogItem("closed-door-depth", doorCounts.Summoned, doorCounts.Current, 0,
+                LogItem("closed-door-depth", doorCounts.Doors, doorCounts.PassesLimited, 0,
                     "depth=" + Settings.ClosedDoorDepth +
                     "\tdoors_without_sync=" + doorCounts.Unsynced +
-                    "\tshared_portals=" + doorCounts.Portals +
-                    "\treleased_damaged_or_destroyed=" + doorCounts.Broken +
+                    "\tshared_portals=" + doorCounts.SharedExits +
+                    "\treleased_damaged_or_destroyed=" + doorCounts.Released +
                     "\tnodes=" + doorCounts.Nodes +
                     "\tportals=" + doorCounts.NodePortals +
                     "\trecomputes=" + doorCounts.Recomputes +
@@ -698,12 +697,12 @@ internal sealed class LoadSheddingController
             "\tchanged=" + changed +
             "\tskipped=" + Math.Max(0, seen - changed) +
             "\trestored=" + restored +
-            "\trestore_failed=" + _restoreFailures +
+            "\trestore_failed=" + _restoreFailed +
             "\t" + values;
         if (Settings.SummaryLog) _log.LogInfo(line);
     }
     internal void LogGuard(string line) => _log.LogInfo(line);
-    internal void RestorationFailed() => _restoreFailures = 1;
+    internal void RestorationFailed() => _restoreFailed = 1;
     internal void LogExtraFailure(string item, string reason)
     {
         var line = "type=load_shedding_setup_failure" +
@@ -817,7 +816,7 @@ internal sealed class LoadSheddingController
         _ragdollSeen = _ragdollEvicted = _ambientChanged = _shellSeen = _shellSuppressed = 0;
         _ragdollRefreshSeen = _ragdollRefreshed = _ragdollRefreshFailures = 0;
         _gardenRestored = _ambientRestored = 0;
-        _restoreFailures = 0;
+        _restoreFailed = 0;
         _gardenInstances = _gardenShadowCalls = _gardenScopesReleased = 0;
         _ambientUpdateCalls = _ambientSkippedUpdates = 0;
         _shellFrame = -1;
@@ -842,15 +841,9 @@ internal sealed class LoadSheddingController
             Work.Add("ambient-find", () => SetupCut(ambientCut, () =>
             {
                 foreach (var particles in Object.FindObjectsOfType<AmbientParticles>())
-                {
-                    var item = particles;
-                    Work.Add("ambient", () => SetupCut(ambientCut, () => Ambient(item)));
-                }
+                    Work.Add("ambient", () => SetupCut(ambientCut, () => Ambient(particles)));
                 foreach (var particles in Object.FindObjectsOfType<AirParticleSystem.AirParticleSystem>())
-                {
-                    var item = particles;
-                    Work.Add("air", () => SetupCut(ambientCut, () => Air(item)));
-                }
+                    Work.Add("air", () => SetupCut(ambientCut, () => Air(particles)));
             }));
         }
         if (Settings.VisorLiquidOff)
@@ -864,8 +857,7 @@ internal sealed class LoadSheddingController
         Decorations.BeginLevel();
         SetupBuiltLevel();
     }
-    internal void
-    Ambient(AmbientParticles particles)
+    internal void Ambient(AmbientParticles particles)
     {
         if (!Active || (!Settings.AmbientDustOff && !Settings.AmbientParticles)
             || IsRefused(Settings.AmbientDustOff ? SheddingCut.Dust : SheddingCut.Thinning)) return;

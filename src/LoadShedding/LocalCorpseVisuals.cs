@@ -56,7 +56,7 @@ internal sealed class LocalCorpseVisuals {
         if (enemy is null || enemy.Alive) {
             return;
         }
-        var due = SheddingPolicy.CorpseLifetime(originalDelay, originalDuration, _lifetime);
+        var lifetime = SheddingPolicy.CorpseLifetime(originalDelay, originalDuration, _lifetime);
         // Enabled flags are captured now. Renderers or colliders that were already off are never
         // touched, and Restore puts back these values.
         var renderers = enemy.GetComponentsInChildren<Renderer>(true);
@@ -64,12 +64,12 @@ internal sealed class LocalCorpseVisuals {
         for (var i = 0; i < parts.Length; i++) {
             parts[i] = new Part(renderers[i], renderers[i].enabled);
         }
-        var liveColliders = enemy.GetComponentsInChildren<Collider>(true);
-        var solids = new Solid[liveColliders.Length];
+        var colliders = enemy.GetComponentsInChildren<Collider>(true);
+        var solids = new Solid[colliders.Length];
         for (var i = 0; i < solids.Length; i++) {
-            solids[i] = new Solid(liveColliders[i], liveColliders[i].enabled);
+            solids[i] = new Solid(colliders[i], colliders[i].enabled);
         }
-        var deadline = Time.time + due;
+        var deadline = Time.time + lifetime;
         var entry = new Entry(state, enemy, parts, solids, deadline);
         _due.Enqueue(entry, (deadline, _order++));
         _states.Add(state.Pointer, entry);
@@ -82,7 +82,7 @@ internal sealed class LocalCorpseVisuals {
     internal void Tick(float now) {
         // Removed entries are not pulled out of the heap. They are dropped here when they come
         // due.
-        while (_due.TryPeek(out var entry, out var tie) && tie.Due <= now) {
+        while (_due.TryPeek(out var entry, out var priority) && priority.Due <= now) {
             _due.Dequeue();
             if (!entry.Removed) _hiding.Add(entry);
         }

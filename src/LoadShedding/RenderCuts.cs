@@ -38,9 +38,8 @@ internal sealed class RenderCuts {
             // each level.
             cut.Captured = cut.Changed = cut.Restored = false;
             if (!cut.Enabled) continue;
-            var queued = cut;
             // If not allowed, the queued write sets Original instead of Target.
-            _owner.Work.Add("render-" + cut.Name, () => Write(queued, IsAllowed(queued)));
+            _owner.Work.Add("render-" + cut.Name, () => Write(cut, IsAllowed(cut)));
         }
     }
 
@@ -86,17 +85,17 @@ internal sealed class RenderCuts {
 
     private bool Write(Cut cut, bool on) {
         try {
-            var states = cut.Read();
+            var current = cut.Read();
             // Original is captured only once per level, so later writes never record our own value
             // as the original.
             if (!cut.Captured) {
-                cut.Original = states;
+                cut.Original = current;
                 cut.Captured = true;
             }
             var value = on ? cut.Target : cut.Original;
             // Nothing is written when the value already matches. Changed then stays false, and
             // EndLevel skips the restore.
-            if (states != value) {
+            if (current != value) {
                 cut.Write(value);
                 cut.Changed = true;
             }

@@ -308,7 +308,7 @@ internal sealed class SheddingHooks : IDisposable
     [HarmonyPatch(typeof(InstancedRenderFeatureRenderer), nameof(InstancedRenderFeatureRenderer.Draw))]
     private static class IrfDraw
     {
-        [HarmonyPrefix] private static void Prefix(ref Camera camera) { var p = Probe.Begin(); if (IrfCulling.WorldCameraOnly) { var c = LoadSheddingController.Current; if (c != null && c.Active) IrfCulling.RedirectDraw(ref camera); } Probe.End(ProbePoint.OwnIrfDraw, p); }
+        [HarmonyPrefix] private static void Prefix(ref Camera camera) { var probe = Probe.Begin(); if (IrfCulling.WorldCameraOnly) { var c = LoadSheddingController.Current; if (c != null && c.Active) IrfCulling.RedirectDraw(ref camera); } Probe.End(ProbePoint.OwnIrfDraw, probe); }
     }
     [HarmonyPatch(typeof(InstancedRenderFeature), nameof(InstancedRenderFeature.LateUpdate))]
     private static class IrfLateUpdate
@@ -317,7 +317,7 @@ internal sealed class SheddingHooks : IDisposable
         /// Skips LateUpdate only when the option is on, the controller is active and ShouldSkip
         /// agrees. Only the decision is timed.
         /// </summary>
-        [HarmonyPrefix] private static bool Prefix(InstancedRenderFeature __instance) { var probe = Probe.Begin(); var r = !IrfCulling.OffscreenSkip || LoadSheddingController.Current is not { Active: true } || !IrfCulling.ShouldSkip(__instance.Pointer); Probe.End(ProbePoint.OwnIrfLateUpdate, probe); return r; }
+        [HarmonyPrefix] private static bool Prefix(InstancedRenderFeature __instance) { var probe = Probe.Begin(); var runOriginal = !IrfCulling.OffscreenSkip || LoadSheddingController.Current is not { Active: true } || !IrfCulling.ShouldSkip(__instance.Pointer); Probe.End(ProbePoint.OwnIrfLateUpdate, probe); return runOriginal; }
     }
     [HarmonyPatch(typeof(InstancedRenderFeatureRenderer), nameof(InstancedRenderFeatureRenderer.Update))]
     private static class IrfPhysics
@@ -455,28 +455,28 @@ internal sealed class SheddingHooks : IDisposable
     internal static void VerifyLayout(SheddingSettings settings)
     {
         if (settings.IrfOffscreenSkip)
-        { Field("Modules-ASM.dll", "IRF", "InstancedRenderFeature", "ForceStatic", 0x39); Field("Modules-ASM.dll", "IRF", "InstancedRenderFeature", "m_dynamicTransforms", 72); Field("Modules-ASM.dll", "IRF", "InstancedRenderFeature", "m_renderer", 80); Field("Modules-ASM.dll", "IRF", "InstancedRenderFeature", "m_enemyRoot", 88); Field("Modules-ASM.dll", "IRF", "InstancedRenderFeatureRenderer", "m_staticBounds", 148); Field("Modules-ASM.dll", "IRF", "InstancedRenderFeatureRenderer", "m_updatedTransformsOnce", 193); Field("Modules-ASM.dll", "IRF", "InstancedRenderFeatureRenderer", "m_gameObjectIsStatic", 300); }
+        { VerifyField("Modules-ASM.dll", "IRF", "InstancedRenderFeature", "ForceStatic", 0x39); VerifyField("Modules-ASM.dll", "IRF", "InstancedRenderFeature", "m_dynamicTransforms", 72); VerifyField("Modules-ASM.dll", "IRF", "InstancedRenderFeature", "m_renderer", 80); VerifyField("Modules-ASM.dll", "IRF", "InstancedRenderFeature", "m_enemyRoot", 88); VerifyField("Modules-ASM.dll", "IRF", "InstancedRenderFeatureRenderer", "m_staticBounds", 148); VerifyField("Modules-ASM.dll", "IRF", "InstancedRenderFeatureRenderer", "m_updatedTransformsOnce", 193); VerifyField("Modules-ASM.dll", "IRF", "InstancedRenderFeatureRenderer", "m_gameObjectIsStatic", 300); }
         if (settings.IrfPhysicsHalfRate)
-        { Field("Modules-ASM.dll", "IRF", "InstancedRenderFeature", "m_descriptor", 64); Field("Modules-ASM.dll", "IRF", "InstancedRenderFeature", "m_dynamicTransforms", 72); Field("Modules-ASM.dll", "IRF", "InstancedRenderFeature", "m_disablePhysics", 74); Field("Modules-ASM.dll", "IRF", "InstancedRenderFeature", "m_enemyRoot", 88); Field("Modules-ASM.dll", "IRF", "InstancedRenderFeatureDescriptor", "SpringBehaviour", 96); Field("Modules-ASM.dll", "IRF", "InstancedRenderFeatureRenderer", "m_irf", 88); Field("Modules-ASM.dll", "IRF", "InstancedRenderFeatureRenderer", "m_updatedTransformsOnce", 193); }
-        if (settings.MeleePacketReuse) { Field("SNet_ASM.dll", "SNetwork", "SNet_Packet", "<Replicator>k__BackingField", 16); Field("SNet_ASM.dll", "SNetwork", "SNet_Packet", "<Index>k__BackingField", 24); }
-        if (settings.ClosedDoorDepthLimit) { Field("Modules-ASM.dll", "CullingSystem", "C_Portal", "<IsOpen>k__BackingField", 296); Field("Modules-ASM.dll", "CullingSystem", "C_Camera", "m_cullAgent", 24); Field("Modules-ASM.dll", "CullingSystem", "C_MovingCuller", "CurrentNode", 48); }
+        { VerifyField("Modules-ASM.dll", "IRF", "InstancedRenderFeature", "m_descriptor", 64); VerifyField("Modules-ASM.dll", "IRF", "InstancedRenderFeature", "m_dynamicTransforms", 72); VerifyField("Modules-ASM.dll", "IRF", "InstancedRenderFeature", "m_disablePhysics", 74); VerifyField("Modules-ASM.dll", "IRF", "InstancedRenderFeature", "m_enemyRoot", 88); VerifyField("Modules-ASM.dll", "IRF", "InstancedRenderFeatureDescriptor", "SpringBehaviour", 96); VerifyField("Modules-ASM.dll", "IRF", "InstancedRenderFeatureRenderer", "m_irf", 88); VerifyField("Modules-ASM.dll", "IRF", "InstancedRenderFeatureRenderer", "m_updatedTransformsOnce", 193); }
+        if (settings.MeleePacketReuse) { VerifyField("SNet_ASM.dll", "SNetwork", "SNet_Packet", "<Replicator>k__BackingField", 16); VerifyField("SNet_ASM.dll", "SNetwork", "SNet_Packet", "<Index>k__BackingField", 24); }
+        if (settings.ClosedDoorDepthLimit) { VerifyField("Modules-ASM.dll", "CullingSystem", "C_Portal", "<IsOpen>k__BackingField", 296); VerifyField("Modules-ASM.dll", "CullingSystem", "C_Camera", "m_cullAgent", 24); VerifyField("Modules-ASM.dll", "CullingSystem", "C_MovingCuller", "CurrentNode", 48); }
         // An empty namespace string looks up a type in the global namespace.
-        var decay = Il2CppInterop.Runtime.IL2CPP.GetIl2CppClass("Modules-ASM.dll", "", "ES_Dead");
-        var move = Il2CppInterop.Runtime.IL2CPP.GetIl2CppNestedType(decay, "<DecayDelayed>d__20");
+        var dead = Il2CppInterop.Runtime.IL2CPP.GetIl2CppClass("Modules-ASM.dll", "", "ES_Dead");
+        var delayedDecay = Il2CppInterop.Runtime.IL2CPP.GetIl2CppNestedType(dead, "<DecayDelayed>d__20");
         // These are fields of the delayed-decay coroutine: its state, delay, duration and owning
         // ES_Dead.
-        Offset(move, "<>1__state", 0x10); Offset(move, "delay", 0x20); Offset(move, "duration", 0x30); Offset(move, "<>4__this", 0x28);
-        Field("Modules-ASM.dll", "", "ES_DeadBase", "m_didHide", 72);
+        VerifyOffset(delayedDecay, "<>1__state", 0x10); VerifyOffset(delayedDecay, "delay", 0x20); VerifyOffset(delayedDecay, "duration", 0x30); VerifyOffset(delayedDecay, "<>4__this", 0x28);
+        VerifyField("Modules-ASM.dll", "", "ES_DeadBase", "m_didHide", 72);
         var shell = Il2CppInterop.Runtime.IL2CPP.GetIl2CppClass("Modules-ASM.dll", "", "WeaponShellManager");
-        Offset(Il2CppInterop.Runtime.IL2CPP.GetIl2CppNestedType(shell, "<EjectShellInternal>d__11"), "<>1__state", 0x10);
+        VerifyOffset(Il2CppInterop.Runtime.IL2CPP.GetIl2CppNestedType(shell, "<EjectShellInternal>d__11"), "<>1__state", 0x10);
     }
-    private static void Field(string assembly, string ns, string type, string name, uint expected) => Offset(Il2CppInterop.Runtime.IL2CPP.GetIl2CppClass(assembly, ns, type), name, expected);
+    private static void VerifyField(string assembly, string ns, string type, string name, uint expected) => VerifyOffset(Il2CppInterop.Runtime.IL2CPP.GetIl2CppClass(assembly, ns, type), name, expected);
     /// <summary>
     /// Throws when the class or field cannot be found, or when its native offset differs from the
     /// expected value. A zero class handle counts as not found, so a type missing from the assembly
     /// fails the same way as a moved field.
     /// </summary>
-    private static void Offset(nint type, string name, uint expected)
+    private static void VerifyOffset(nint type, string name, uint expected)
     {
         var field = type == 0 ? IntPtr.Zero : Il2CppInterop.Runtime.IL2CPP.GetIl2CppField(type, name);
         if (field == IntPtr.Zero || Il2CppInterop.Runtime.IL2CPP.il2cpp_field_get_offset(field) != expected)

@@ -32,7 +32,7 @@ internal static class VoiceRestartGuard {
   private static double _delay;
   private static long _heldBack;
   private static long _ran;
-  private static bool _logged;
+  private static bool _heldBackLogged;
 
   /// <summary>
   /// Each allowed restart sets the wait for the next one. Restarts at 0 s and 1 s, then at 1.1 s:
@@ -47,7 +47,7 @@ internal static class VoiceRestartGuard {
     else if (quiet < _delay) {
       // The timestamp is not moved, so the wait still runs from the last restart that ran.
       _heldBack++;
-      if (!_logged) { _logged = true; log("type=voice_restart_guard\tcode=" + Code + "\tstate=first" +
+      if (!_heldBackLogged) { _heldBackLogged = true; log("type=voice_restart_guard\tcode=" + Code + "\tstate=first" +
         "\tdelay_s=" + _delay.ToString("0.##", CultureInfo.InvariantCulture) + "\treason=" + reason); }
       return false;
     }
@@ -71,5 +71,5 @@ internal static class VoiceRestartGuard {
   }
   internal static float FrameSkipSeconds = 0.5f;
   private static readonly Dictionary<string, int> _reasons = new();
-  internal static void Reset() { Enabled = FrameSkipFilter = false; _skipIgnored = 0; _skipLogged = false; _last = 0; _delay = 0; _heldBack = _ran = 0; _logged = false; _reasons.Clear(); }
+  internal static void Reset() { Enabled = FrameSkipFilter = false; _skipIgnored = 0; _skipLogged = false; _last = 0; _delay = 0; _heldBack = _ran = 0; _heldBackLogged = false; _reasons.Clear(); }
 }

@@ -43,9 +43,9 @@ internal sealed class WindCapacityProtection : IDisposable
         _current = this;
         try
         {
-            foreach (var owner in (Type[])[typeof(WindEnable), typeof(WindDisable), typeof(WindUpdate)])
-                if (!Crowd.EntryAdmission.PatchClass(_harmony, owner, line => _log.LogError(line), true))
-                    throw new InvalidOperationException($"WindVolume refuses a native entry it cannot patch: {owner.Name}");
+            foreach (var patch in (Type[])[typeof(WindEnable), typeof(WindDisable), typeof(WindUpdate)])
+                if (!Crowd.EntryAdmission.PatchClass(_harmony, patch, line => _log.LogError(line), true))
+                    throw new InvalidOperationException($"WindVolume refuses a native entry it cannot patch: {patch.Name}");
             EventAPI.OnGameStateChanged += OnStateChanged;
         }
         catch
@@ -69,18 +69,18 @@ internal sealed class WindCapacityProtection : IDisposable
         _trim?.Clear();
     }
 
-    private void Write(string item, WindCapacityGuard view)
+    private void Write(string item, WindCapacityGuard guard)
     {
         var message = "type=load_shedding" + "\titem=" + item +
-            "\tlimit=" + view.Limit + "\tguard_calls=" + view.Calls + "\tsnapshot_copies=" + view.SnapshotCopies +
-            "\tdistance_reads=" + view.DistanceReads + "\tselection_writes=" + view.SelectionWrites +
-            "\trefused_updates=" + view.Refused + "\trestored_calls=" + view.Restored + "\tpeak=" + view.Peak +
+            "\tlimit=" + guard.Limit + "\tguard_calls=" + guard.Calls + "\tsnapshot_copies=" + guard.SnapshotCopies +
+            "\tdistance_reads=" + guard.DistanceReads + "\tselection_writes=" + guard.SelectionWrites +
+            "\trefused_updates=" + guard.Refused + "\trestored_calls=" + guard.Restored + "\tpeak=" + guard.Peak +
             "\trefresh_budget=" + WindCapacityGuard.RefreshBudget;
         if (_settings.SummaryLog) _log.LogInfo(message);
         // Counters reset after each report, so one line covers one level.
-        view.Calls = view.SnapshotCopies = view.DistanceReads = view.SelectionWrites = 0;
-        view.Refused = view.Restored = 0;
-        view.Peak = 0;
+        guard.Calls = guard.SnapshotCopies = guard.DistanceReads = guard.SelectionWrites = 0;
+        guard.Refused = guard.Restored = 0;
+        guard.Peak = 0;
     }
 
     internal bool Before(WindVolumeCamera camera, out WindState state)
