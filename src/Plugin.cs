@@ -20,7 +20,7 @@ public sealed class Plugin : BasePlugin
     /// </summary>
     internal static bool Quitting;
 
-    private Il2CppSystem.Action _quitting;
+    private Il2CppSystem.Action _quitHandler;
     private LoadSheddingController _shedding;
     private LoadSheddingWatch _sheddingWatch;
     private WindCapacityProtection _wind;
@@ -88,8 +88,8 @@ public sealed class Plugin : BasePlugin
 
         // The converted delegate is kept in a field so that Unload removes the same instance it
         // added.
-        _quitting = Il2CppInterop.Runtime.DelegateSupport.ConvertDelegate<Il2CppSystem.Action>(new Action(OnQuitting));
-        UnityEngine.Application.quitting += _quitting;
+        _quitHandler = Il2CppInterop.Runtime.DelegateSupport.ConvertDelegate<Il2CppSystem.Action>(new Action(OnQuitting));
+        UnityEngine.Application.quitting += _quitHandler;
     }
 
     private void OnQuitting()
@@ -124,7 +124,7 @@ public sealed class Plugin : BasePlugin
         Exception failure = null;
         // Runs a step and collects its failure; a field is cleared only on success, so a failed
         // step can be tried again on a later Unload.
-        bool Do(Action action)
+        bool TryStep(Action action)
         {
             try
             {
@@ -139,14 +139,14 @@ public sealed class Plugin : BasePlugin
         }
         if (_wind != null)
         {
-            if (Do(_wind.Dispose))
+            if (TryStep(_wind.Dispose))
             {
                 _wind = null;
             }
         }
         if (_shedding != null)
         {
-            if (Do(_shedding.Dispose))
+            if (TryStep(_shedding.Dispose))
             {
                 _shedding = null;
             }
@@ -155,19 +155,19 @@ public sealed class Plugin : BasePlugin
         // null test.
         if ((object)_sheddingWatch != null)
         {
-            if (Do(() => _sheddingWatch.enabled = false))
+            if (TryStep(() => _sheddingWatch.enabled = false))
             {
                 _sheddingWatch = null;
             }
         }
         // Runs whether or not Install was called at load.
-        Do(CrowdPatches.Uninstall);
-        Do(Probe.Stop);
-        if (_quitting != null)
+        TryStep(CrowdPatches.Uninstall);
+        TryStep(Probe.Stop);
+        if (_quitHandler != null)
         {
-            if (Do(() => UnityEngine.Application.quitting -= _quitting))
+            if (TryStep(() => UnityEngine.Application.quitting -= _quitHandler))
             {
-                _quitting = null;
+                _quitHandler = null;
             }
         }
         // Every step is attempted first, then all failures are raised together.

@@ -92,18 +92,18 @@ internal static class CrowdPatches
         return wanted && EntryAdmission.PatchClass(Patcher, patch, error, false);
     }
 
-    private static void PatchRun(Type patch, string type, string method, Action<string> error)
+    private static void PatchRun(Type patch, string typeName, string methodName, Action<string> error)
     {
         // A name without a comma gets ", Modules-ASM" appended, so "GameStateManager" is looked up
         // as "GameStateManager, Modules-ASM"; names that already carry an assembly keep it. Nested
         // types use '+', as in "Enemies.EnemyUpdateManager+UpdateBehaviourGroup".
-        var declared = Type.GetType(type.Contains(',') ? type : type + ", Modules-ASM");
+        var declaringType = Type.GetType(typeName.Contains(',') ? typeName : typeName + ", Modules-ASM");
         // DeclaredMethod sees only methods declared on that type, not inherited ones. An unknown
         // type or method leaves target null.
-        var target = declared is not null ? AccessTools.DeclaredMethod(declared, method) : null;
+        var target = declaringType is not null ? AccessTools.DeclaredMethod(declaringType, methodName) : null;
         // The patch call is wrapped in a lambda and handed over with a readable "Type.Method" name
         // instead of being run here.
-        EntryAdmission.Patch(target, type + "." + method, Patcher, () => Patcher.Patch(target,
+        EntryAdmission.Patch(target, typeName + "." + methodName, Patcher, () => Patcher.Patch(target,
             prefix: new HarmonyMethod(patch, "Prefix"),
             postfix: new HarmonyMethod(patch, "Postfix")), error, false);
     }

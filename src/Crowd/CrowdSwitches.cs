@@ -10,7 +10,7 @@ internal static class CrowdSwitches
     /// patches were not installed.
     /// </summary>
     private static SheddingSettings? _settings;
-    private static bool _crowd;
+    private static bool _crowdInstalled;
 
     internal static bool SetupRendererLookup;
     internal static bool SpawnFrameDefer;
@@ -34,7 +34,7 @@ internal static class CrowdSwitches
     internal static void Configure(SheddingSettings settings, bool crowdInstalled)
     {
         _settings = settings;
-        _crowd = crowdInstalled;
+        _crowdInstalled = crowdInstalled;
         SetupRendererLookup = settings.SetupRendererLookup;
         SpawnFrameDefer = settings.SpawnFrameDefer;
         FarSkinQuality = settings.FarSkinQuality;
@@ -111,7 +111,7 @@ internal static class CrowdSwitches
 
         // Any name not matched above reaches this check, so while crowd options are absent an
         // unknown name is reported as not installed rather than unknown.
-        if (_settings is null || !_crowd)
+        if (_settings is null || !_crowdInstalled)
             return "refused: crowd options are not installed in this session";
         // Only turning the throttle on is refused; turning it off always passes.
         if (on && name == nameof(ClientHiddenSyncThrottle) && !CrowdPatches.SyncHooked)
@@ -162,7 +162,7 @@ internal static class CrowdSwitches
     /// <summary>Numeric options: the navmesh avoidance type and the navmesh iteration budget.</summary>
     internal static string Value(string name, int value)
     {
-        if (_settings is null || !_crowd)
+        if (_settings is null || !_crowdInstalled)
             return "refused: crowd options are not installed in this session";
         switch (name)
         {

@@ -201,8 +201,8 @@ internal static partial class EntryAdmission
                 }
             }
             // Non-legacy encodings are refused first, and legacy ones must use a listed mnemonic.
-            var rip = instruction.Encoding != EncodingKind.Legacy;
-            if (!rip) rip = instruction.Mnemonic switch
+            var refused = instruction.Encoding != EncodingKind.Legacy;
+            if (!refused) refused = instruction.Mnemonic switch
             {
                 Mnemonic.Add or Mnemonic.And or Mnemonic.Cmp or Mnemonic.Dec or Mnemonic.Inc
                     or Mnemonic.Lea or Mnemonic.Mov or Mnemonic.Movsx or Mnemonic.Movsxd or Mnemonic.Movzx
@@ -210,7 +210,7 @@ internal static partial class EntryAdmission
                     or Mnemonic.Test or Mnemonic.Xchg or Mnemonic.Xor => false,
                 _ => true
             };
-            if (rip)
+            if (refused)
             {
                 return $"unsupported-native-prologue:{instruction.Mnemonic}@{offset}";
             }

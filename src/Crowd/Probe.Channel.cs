@@ -12,18 +12,18 @@ namespace ForgePerformance.Crowd;
 internal static partial class Probe
 {
     static readonly ConcurrentQueue<(string Line, TaskCompletionSource<string> Reply)> Commands = new();
-    static CancellationTokenSource? _channel;
+    static CancellationTokenSource? _channelStop;
     static NamedPipeServerStream? _pipe;
 
     static void StartChannel(Action<string> error)
     {
-        var stop = _channel = new CancellationTokenSource();
+        var stop = _channelStop = new CancellationTokenSource();
         Task.Run(() => Listen(error, stop.Token));
     }
 
     static void StopChannel()
     {
-        _channel?.Cancel();
+        _channelStop?.Cancel();
         // Disposing the pipe ends a client's pending read, so the listener sees the stop.
         _pipe?.Dispose();
         while (Commands.TryDequeue(out var command)) command.Reply.TrySetResult("refused: the probe stopped");

@@ -27,14 +27,14 @@ internal static partial class Probe
                 error("type=perf_probe_prune\tcode=" + PruneFailedCode + "\tfile=" + old + "\treason=" + ex.Message);
             }
         }
-        _seconds = seconds;
+        _windowSeconds = seconds;
         _switches = switches;
         _label = "none";
-        _last = _frames = _hitches = _foregroundFrames = 0;
+        _lastFrame = _frames = _hitches = _foregroundFrames = 0;
         _windowTicks = _heapGrowth = _renderSearchDue = 0;
         _windowMax = 0;
         _sessionStart = _windowStart = Stopwatch.GetTimestamp();
-        _due = _sessionStart + (long)(seconds * Stopwatch.Frequency);
+        _flushDue = _sessionStart + (long)(seconds * Stopwatch.Frequency);
         _windowSearchDue = _sessionStart + 10 * Stopwatch.Frequency;
         _mainThread = OpenThread(ThreadQueryLimitedInformation, false, GetCurrentThreadId());
         ReadCpu(out _mainCpu, out _renderCpu);
@@ -71,9 +71,9 @@ internal static partial class Probe
     {
         if (!On) return;
         var now = Stopwatch.GetTimestamp();
-        if (_last != 0)
+        if (_lastFrame != 0)
         {
-            var ticks = now - _last;
+            var ticks = now - _lastFrame;
             var ms = ticks * 1000.0 / Stopwatch.Frequency;
             if (_frames < FrameMs.Length) FrameMs[_frames] = ms;
             _frames++;
@@ -84,7 +84,7 @@ internal static partial class Probe
             if (ms > HitchMs && _hitches++ < MaxHitches)
                 Line("type=perf_probe_hitch\tt=" + Seconds(now) + "\tframe=" + FrameIndex + "\tms=" + F(ms) + "\tlabel=" + _label);
         }
-        _last = now;
+        _lastFrame = now;
         FrameIndex++;
         for (var i = 0; i < Points; i++)
         {
@@ -97,7 +97,7 @@ internal static partial class Probe
         _heapLast = heap;
         ProbeNative.Frame(FrameIndex);
         RunCommands();
-        if (now >= _due && _frames > 0) Flush(now);
+        if (now >= _flushDue && _frames > 0) Flush(now);
     }
 
     internal static string FrameLimits() =>

@@ -26,7 +26,7 @@ internal static partial class Probe
     internal static int Enemies, FarSkins, ThrottledSyncs, FrameIndex;
     internal static bool HostNow;
     static int _frames;
-    static long _last, _due, _windowStart, _sessionStart, _windowTicks;
+    static long _lastFrame, _flushDue, _windowStart, _sessionStart, _windowTicks;
     static double _windowMax;
     static long _mainCpu, _renderCpu;
     static nint _mainThread, _renderThread;
@@ -36,7 +36,7 @@ internal static partial class Probe
     static uint _renderThreadId;
     const double HitchMs = 33.0;
     const int MaxHitches = 20000;
-    static float _seconds;
+    static float _windowSeconds;
     static StreamWriter? _writer;
     static Func<string>? _switches;
     static nint _window;
@@ -259,8 +259,8 @@ internal static partial class Probe
         _renderCpu = render;
         _gc0 = GC.CollectionCount(0);
         _windowStart = now;
-        // The next flush falls due _seconds after this one.
-        _due = now + (long)(_seconds * Stopwatch.Frequency);
+        // The next flush falls due _windowSeconds after this one.
+        _flushDue = now + (long)(_windowSeconds * Stopwatch.Frequency);
     }
 
     /// <summary>

@@ -210,14 +210,14 @@ internal static unsafe class ProbeNative
             // The prefix match also accepts versioned event names such as MethodLoadVerbose_V1.
             if (data.EventName == null || !data.EventName.StartsWith("MethodLoadVerbose", StringComparison.Ordinal) ||
                 data.Payload == null || data.PayloadNames == null) return;
-            object? address = null, size = null, spaceName = null, methodName = null;
+            object? address = null, size = null, methodNamespace = null, methodName = null;
             for (var i = 0; i < data.PayloadNames.Count; i++)
             {
                 switch (data.PayloadNames[i])
                 {
                     case "MethodStartAddress": address = data.Payload[i]; break;
                     case "MethodSize": size = data.Payload[i]; break;
-                    case "MethodNamespace": spaceName = data.Payload[i]; break;
+                    case "MethodNamespace": methodNamespace = data.Payload[i]; break;
                     case "MethodName": methodName = data.Payload[i]; break;
                 }
             }
@@ -226,7 +226,7 @@ internal static unsafe class ProbeNative
                 if (_writer == null) return;
                 _writer.WriteLine(
                     Convert.ToUInt64(address, CultureInfo.InvariantCulture).ToString("x", CultureInfo.InvariantCulture) + "\t" +
-                    size + "\t" + spaceName + "." + methodName);
+                    size + "\t" + methodNamespace + "." + methodName);
             }
         }
         internal void Flush()
